@@ -1,0 +1,35 @@
+using System.Windows.Forms;
+using System.Collections.Generic;
+
+using VFC.EMI;
+
+using RendaNia;
+using DCTDomain;
+using VFC.HMI;
+
+using VFC.CommInterfaces;
+using VFC.Serial;
+
+namespace DCTDomain
+{
+    /// <summary>
+    /// Holds the open drives; callers edit the list directly.
+    /// </summary>
+    public class DriveManager
+    {
+        private List<Drive> _drives;
+
+        public DriveManager()
+        {
+            _drives = new List<Drive>();
+        }
+
+        public List<Drive> Drives
+        {
+            get
+            {
+                return _drives;
+            }
+        }
+    }
+}
