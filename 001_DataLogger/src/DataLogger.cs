@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 
 using CommUtils;
-using VFC.EMI;
 using FileHandler;
 #endregion Using Directives
 

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 
 using ICSharpCode.SharpZipLib;
 using ICSharpCode.SharpZipLib.Zip;
-using PELDEBEX.CommUtils.XmlCommunication;
 using PELDEBEX.CommUtils.Common;
 
 

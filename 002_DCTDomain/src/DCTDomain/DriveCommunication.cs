@@ -2624,7 +2624,7 @@ namespace DCTDomain
                         }
                     }
                     break;
-                case SignalCategoryType.VCX:
+                case SignalCategoryType.VariableName:
                     {
                         List<string> vcxList = new List<string>();
                         vcxList.Add(signal.Signal);
@@ -2656,7 +2656,7 @@ namespace DCTDomain
             foreach (DLSignal signal in settings.Signals)
             {
                 // VTR signals are not checked against the device.
-                if (signal.ActualCategory == SignalCategoryType.VTR)
+                if (signal.ActualCategory == SignalCategoryType.RAM)
                     continue;
 
                 if (GetSignalType(signal) == 0)
@@ -2667,7 +2667,7 @@ namespace DCTDomain
             }
             if (settings.TriggerVariable != null)
             {
-                if (settings.TriggerVariable.ActualCategory != SignalCategoryType.VTR)
+                if (settings.TriggerVariable.ActualCategory != SignalCategoryType.RAM)
                 {
                     if (GetSignalType(settings.TriggerVariable) == 0)
                     {

@@ -3,9 +3,7 @@ using System.IO;
 
 using System.Collections.Generic;
 using System.Text;
-using VFC.EMI;
 using CommUtils;
-using VFC.Serial;
 using System.Windows.Forms;
 using System.ComponentModel;
 

@@ -1,14 +1,10 @@
 using System.Windows.Forms;
 using System.Collections.Generic;
 
-using VFC.EMI;
 
 using RendaNia;
 using DCTDomain;
-using VFC.HMI;
 
-using VFC.CommInterfaces;
-using VFC.Serial;
 
 namespace DCTDomain
 {

@@ -2,7 +2,6 @@ using System;
 
 namespace DCTDomain
 {
-    public delegate void UpdateDriveTabHeaderEventDelegate();
 
     /// <summary>
     /// Serializable, but the tab header event is serialized with the object unless its handlers are

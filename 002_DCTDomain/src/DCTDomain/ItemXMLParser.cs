@@ -1174,7 +1174,7 @@ namespace DCTDomain
             }
             else
             {
-                EventStorage.AddEvent(new DCTEvent(EventDefinitionManager.GetDefinitionText("ITEM2"), m_drive.DriveName, DCTEvent.EventType.ERROR));
+                EventStorage.AddEvent(new DCTEvent(EventDefinitionManager.GetDefinitionText("ITEM2"), m_drive.DriveName, DCTEvent.EventType.Error));
             }
             return SDTFManager;
         }

@@ -1,11 +1,7 @@
 using System;
-using VFC.EMI;
-using VFC.Serial;
 using RendaNia;
 using System.IO;
-using VFC.CommInterfaces;
 
-using FileHandling;
 
 namespace DCTDomain
 {

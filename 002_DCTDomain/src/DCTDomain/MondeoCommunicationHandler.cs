@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using EMI = VFC.EMI;
+using EMI;
 using CommUtils;
-using RendaNia.DB;
 using FileHandler;
 using System.Collections;
-using RendaNia.LanguageUtils;
 using RendaNia.VCX_VCG;
 
 namespace DCTDomain

@@ -77,7 +77,7 @@ namespace DCTDomain
 		/// <summary>
 		/// this is called when setting the drive name. Doesn t check owner.
 		/// </summary>
-		public static event UpdateDriveNameEventDelegate UpdateDriveNameEvent;
+		public static event DCTDomain.UpdateDriveNameEventDelegate UpdateDriveNameEvent;
 		#endregion
 		
 		[System.Xml.Serialization.XmlIgnore]

@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 
-using VFC.CommUtils;
 
 using FileHandler;
 

@@ -66,8 +66,8 @@ namespace RendaNia.SessionLogger
                 return;
             foreach (DirectoryInfo DI in Directories)
             {
-                // Assumes '\' separators and takes the last path segment as the folder name.
-                int substringStart = DI.FullName.LastIndexOf('\\') + 1;
+                // Takes the last path segment as the folder name.
+                int substringStart = DI.FullName.LastIndexOf(Path.DirectorySeparatorChar) + 1;
                 String dir = DI.FullName.Substring(substringStart, DI.FullName.Length - substringStart);
                 String[] dirParts = dir.Split(' ');
                 // Folders not in the four-part session pattern, or with unparsable timestamps, are

@@ -1,0 +1,84 @@
+// Replacement for the maker's TcpIp library (not to be had): Ethernet link settings and the
+// TCP data link. Written from how 002_DCTDomain uses them.
+using System;
+using CommInterfaces;
+
+namespace TcpIp
+{
+    /// <summary>
+    /// Settings of an Ethernet link. Drive.cs passes (ip, port, 512, 2): the largest frame and
+    /// the number of tries per request.
+    /// </summary>
+    public class TCPCommSettings
+    {
+        #region Fields
+        private string m_ipAddress;
+        private int m_port;
+        private int m_maxFrameSize;
+        private int m_tries;
+        #endregion
+
+        public TCPCommSettings(string ipAddress, int port, int maxFrameSize, int tries)
+        {
+            m_ipAddress = ipAddress ?? string.Empty;
+            m_port = port;
+            m_maxFrameSize = maxFrameSize;
+            m_tries = tries;
+        }
+
+        internal string IPAddress
+        {
+            get { return m_ipAddress; }
+        }
+
+        internal int Port
+        {
+            get { return m_port; }
+        }
+
+        internal int MaxFrameSize
+        {
+            get { return m_maxFrameSize; }
+        }
+
+        internal int Tries
+        {
+            get { return m_tries; }
+        }
+    }
+
+    /// <summary>
+    /// A TCP data link.
+    /// </summary>
+    public class TCPComm : IDataLinkLayer
+    {
+        private TCPCommSettings m_settings;
+
+        public event ErrorEventDelegate ErrorInfoEvent;
+
+        public TCPComm(TCPCommSettings settings)
+        {
+            if (settings == null)
+                throw new ArgumentNullException("settings");
+            m_settings = settings;
+        }
+
+        /// <summary>
+        /// "address:port".
+        /// </summary>
+        public string GetDataLinkName()
+        {
+            return m_settings.IPAddress + ":" + m_settings.Port;
+        }
+
+        /// <summary>
+        /// Passes a link error to the subscribers.
+        /// </summary>
+        internal void ReportError(string info)
+        {
+            ErrorEventDelegate handler = ErrorInfoEvent;
+            if (handler != null)
+                handler(this, info);
+        }
+    }
+}
