@@ -214,10 +214,10 @@ namespace DCTDomain
 
                 XslCompiledTransform m_XSLTransform = new XslCompiledTransform(false);
                 string styleSheetPath = string.Empty;
-                // CodeBase is a URI, so the directory obtained from it carries a "file:" scheme.
-                // The style sheet is loaded from the folder of the executing assembly, not from
-                // the working directory.
-                styleSheetPath += Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+                // CodeBase is a URI, so its local path is taken; unlike Location it names the
+                // original folder, not a shadow copy. The style sheet is loaded from the folder of
+                // the executing assembly, not from the working directory.
+                styleSheetPath += Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
                 styleSheetPath += styleSheetName;
                 m_XSLTransform.Load(styleSheetPath);
                 // The StreamWriter is closed explicitly so that the buffered data is written to the file.
