@@ -1,5 +1,6 @@
 // Replacement for the maker's CommInterfaces library (not to be had): the data link contract
-// shared by the Serial and TcpIp links. Written from how 002_DCTDomain uses it.
+// shared by the Serial and TcpIp links. Written from how 002_DCTDomain uses it. The links of
+// this replacement reach a stand-in drive (StandInDrive.cs), not a port or socket.
 using System;
 
 namespace CommInterfaces
@@ -32,5 +33,13 @@ namespace CommInterfaces
         /// The name the link was opened with (port name or address).
         /// </summary>
         string GetDataLinkName();
+    }
+
+    /// <summary>
+    /// A link of this replacement: the stand-in drive it reaches.
+    /// </summary>
+    internal interface IStandInLink
+    {
+        StandIn.StandInDrive Device { get; }
     }
 }

@@ -1,7 +1,8 @@
 // Replacement for the maker's DeviceScan library (not to be had): identification of the
 // connected device and the catalogue of supported devices. Written from how 002_DCTDomain
 // uses it. The catalogue is the data file DeviceCatalogue.xml beside this assembly; the
-// identification requests are shells until the stand-in drive is attached.
+// identification requests are answered by the link's stand-in drive (StandInDrive.cs) from the
+// Identification and IdentificationStructure elements of its device file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -104,8 +105,7 @@ namespace DeviceScan
         private static List<DeviceIdentification> LoadCatalogue()
         {
             List<DeviceIdentification> devices = new List<DeviceIdentification>();
-            string folder = Path.GetDirectoryName(typeof(DeviceList).Assembly.Location);
-            string path = Path.Combine(folder ?? string.Empty, m_catalogueFileName);
+            string path = Path.Combine(StandIn.StandInDrive.AssemblyFolder, m_catalogueFileName);
             if (!File.Exists(path))
                 return devices;
 
@@ -164,6 +164,7 @@ namespace DeviceScan
     /// </summary>
     public class IdentificationChecker
     {
+        private const int m_welvoviaCodeLength = 8;
         private HMIMain m_hmi;
 
         public IdentificationChecker(HMIMain hmi)
@@ -172,21 +173,52 @@ namespace DeviceScan
         }
 
         /// <summary>
-        /// Reads the device's identification record.
+        /// Reads the device's identification record: its M-code (Welvovia code, 8 bytes padded
+        /// with zeros), device type and software ID and revision.
         /// </summary>
         public bool CheckIdentification(out IdentificationStructure identification)
         {
-            identification = new IdentificationStructure();
-            return false;
+            return Read(0, out identification);
         }
 
         /// <summary>
-        /// Reads identification structure number structureNumber (11: hardware identification).
+        /// Reads identification structure number structureNumber (11: hardware identification);
+        /// false when the device has none of that number.
         /// </summary>
         public bool GetIdentificationStructure(int structureNumber, out IdentificationStructure identification)
         {
-            identification = new IdentificationStructure();
-            return false;
+            return Read(structureNumber, out identification);
+        }
+
+        private bool Read(int structureNumber, out IdentificationStructure identification)
+        {
+            IdentificationStructure read = new IdentificationStructure();
+            identification = read;
+            if (m_hmi == null)
+                return false;
+            byte[] request = Encoding.ASCII.GetBytes("GetIdentificationStructure " + structureNumber.ToString(CultureInfo.InvariantCulture));
+            return m_hmi.Transfer(request, delegate(StandIn.StandInDrive drive)
+            {
+                ushort softwareId;
+                ushort softwareRevision;
+                if (!drive.GetIdentificationStructure(structureNumber, out softwareId, out softwareRevision))
+                    return null;
+                byte[] code = new byte[m_welvoviaCodeLength];
+                byte[] mCode = Encoding.ASCII.GetBytes(drive.MCode);
+                Array.Copy(mCode, code, Math.Min(mCode.Length, code.Length));
+                read.WelvoviaCode = code;
+                read.DeviceType = drive.DeviceType;
+                read.VS_id = softwareId;
+                read.VS_rev = softwareRevision;
+                List<byte> reply = new List<byte>(code);
+                reply.Add((byte)(drive.DeviceType >> 8));
+                reply.Add((byte)drive.DeviceType);
+                reply.Add((byte)(softwareId >> 8));
+                reply.Add((byte)softwareId);
+                reply.Add((byte)(softwareRevision >> 8));
+                reply.Add((byte)softwareRevision);
+                return reply.ToArray();
+            });
         }
 
         /// <summary>

@@ -1,18 +1,23 @@
 // Replacement for the maker's EMI library (not to be had): the external message interface
 // that reads and writes drive tables, variables, process data, faults and files over the HMI
-// link. Written from how 002_DCTDomain and 001_DataLogger call it. In this step the requests
-// are shells: every request fails (returns false) until the stand-in drive is attached.
+// link. Written from how 002_DCTDomain and 001_DataLogger call it. Every request is one
+// HMIMain.Transfer to the link's stand-in drive (StandInDrive.cs), answered from its content in
+// the byte layouts the handlers parse; the micro requests are answered by the drive's
+// MicroMemory (MicroMemory.cs).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
 using CommUtils;
 using HMI;
+using StandIn;
 
 namespace EMI
 {
     /// <summary>
     /// Memory image access (micro drives) and error reporting.
     /// </summary>
-    public class ExternalMessageInterface
+    public partial class ExternalMessageInterface
     {
         #region Types
         public enum EMIErrorType
@@ -50,6 +55,31 @@ namespace EMI
         /// </summary>
         public bool ReadMemoryImage(byte requestType, uint address, byte length, byte memoryType, ref byte[] data)
         {
+            byte[] read = null;
+            bool answered = Request("ReadMemoryImage", new object[] { requestType, address, length, memoryType }, delegate(StandInDrive drive)
+            {
+                return drive.Micro.ReadMemoryImage(requestType, address, length, memoryType, ref read) ? read ?? new byte[0] : null;
+            });
+            if (answered)
+                data = read;
+            return answered;
+        }
+
+        /// <summary>
+        /// Sends one request (its name and arguments as the frame) and takes the drive's answer;
+        /// answer returns the answer bytes, or null when the drive refuses. A refusal is reported
+        /// as a warning.
+        /// </summary>
+        internal bool Request(string name, object[] arguments, Func<StandInDrive, byte[]> answer)
+        {
+            StringBuilder frame = new StringBuilder(name);
+            foreach (object argument in arguments)
+                frame.Append(' ').Append(Convert.ToString(argument, CultureInfo.InvariantCulture));
+            if (m_hmi == null)
+                return false;
+            if (m_hmi.Transfer(Encoding.ASCII.GetBytes(frame.ToString()), answer))
+                return true;
+            ReportError(frame + " failed.", EMIErrorType.WARNING);
             return false;
         }
 
@@ -68,8 +98,13 @@ namespace EMI
     /// Table, variable, tool-interface and process-data messages (Mondeo drives, and variables
     /// by ID for micro drives).
     /// </summary>
-    public class ExternalMessageInterface2 : ExternalMessageInterface
+    public partial class ExternalMessageInterface2 : ExternalMessageInterface
     {
+        /// <summary>
+        /// Status of a tool-interface request with a handle the drive did not open.
+        /// </summary>
+        private const byte m_statusNoToolSession = 1;
+
         public ExternalMessageInterface2(HMIMain hmi)
             : base(hmi)
         {
@@ -81,16 +116,35 @@ namespace EMI
         /// </summary>
         public bool GetRowCount(int userID, int module, int table, ref int rowCount)
         {
-            return false;
+            int count = 0;
+            bool answered = Request("GetRowCount", new object[] { userID, module, table }, delegate(StandInDrive drive)
+            {
+                StandInDrive.Table found = drive.GetTable(module, table);
+                if (found == null)
+                    return null;
+                count = found.Rows.Count;
+                return BitConverter.GetBytes(count);
+            });
+            if (answered)
+                rowCount = count;
+            return answered;
         }
 
         /// <summary>
         /// One cell as text. Row 0 is the layout row: column "k" names column k and column
-        /// "1000+k" gives its IEC type.
+        /// "1000+k" gives its IEC type ("" past the last column).
         /// </summary>
         public bool GetCellAsString(int userID, int module, int table, int row, string column, ref string value)
         {
-            return false;
+            string cell = null;
+            bool answered = Request("GetCellAsString", new object[] { userID, module, table, row, column }, delegate(StandInDrive drive)
+            {
+                StandInDrive.Table found = drive.GetTable(module, table);
+                return found != null && found.Columns.Count > 0 && drive.GetCell(found, row, column, out cell) ? Encoding.UTF8.GetBytes(cell) : null;
+            });
+            if (answered)
+                value = cell;
+            return answered;
         }
 
         /// <summary>
@@ -100,7 +154,16 @@ namespace EMI
         /// </summary>
         public bool GetColumnInfo(int userID, int module, int table, int firstColumn, int maxColumns, ref byte[] data)
         {
-            return false;
+            byte[] block = null;
+            bool answered = Request("GetColumnInfo", new object[] { userID, module, table, firstColumn, maxColumns }, delegate(StandInDrive drive)
+            {
+                StandInDrive.Table found = drive.GetTable(module, table);
+                block = found == null ? null : drive.GetColumnInfo(found, firstColumn, maxColumns);
+                return block;
+            });
+            if (answered)
+                data = block;
+            return answered;
         }
 
         /// <summary>
@@ -108,107 +171,287 @@ namespace EMI
         /// </summary>
         public bool GetRow(int userID, int module, int table, int row, ref byte[] data)
         {
-            return false;
+            byte[] packed = null;
+            bool answered = Request("GetRow", new object[] { userID, module, table, row }, delegate(StandInDrive drive)
+            {
+                StandInDrive.Table found = drive.GetTable(module, table);
+                packed = found == null || row < 1 || row > found.Rows.Count ? null : drive.GetRow(found, row);
+                return packed;
+            });
+            if (answered)
+                data = packed;
+            return answered;
         }
         #endregion
 
         #region Parameters and variables
         /// <summary>
-        /// size raw bytes at module/table/row.
+        /// size raw bytes at module/table/row (a variable, a parameter row's variable or a
+        /// constant row; module -2 with table 0: the parameter whose ID is row); size 0 takes the
+        /// value whatever its size.
         /// </summary>
         public bool GetParameterValue(int userID, int module, int table, int row, int size, ref byte[] value)
         {
-            return false;
+            byte[] raw = null;
+            bool answered = Request("GetParameterValue", new object[] { userID, module, table, row, size }, delegate(StandInDrive drive)
+            {
+                raw = drive.ReadParameter(module, table, row);
+                return raw == null || (size != 0 && size != raw.Length) ? null : raw;
+            });
+            if (answered)
+                value = raw;
+            return answered;
         }
 
         /// <summary>
-        /// Writes raw bytes; status gets the drive's code (0 OK, 13 locked, 75 out of limits).
-        /// Module -2 with table 0 addresses the parameter whose ID is row.
+        /// Writes raw bytes; status gets the drive's code (0 OK, 13 locked, 75 out of limits, 2 no
+        /// such parameter), and only 0 returns true. Module -2 with table 0 addresses the
+        /// parameter whose ID is row.
         /// </summary>
         public bool SetParameterValue(int userID, int module, int table, int row, int size, byte[] value, ref byte status)
         {
-            return false;
+            byte code = StandInDrive.StatusUnknownAddress;
+            bool answered = Request("SetParameterValue", new object[] { userID, module, table, row, size, Hex(value) }, delegate(StandInDrive drive)
+            {
+                byte[] raw = value;
+                if (value != null && size >= 0 && size < value.Length)
+                {
+                    raw = new byte[size];
+                    Array.Copy(value, raw, size);
+                }
+                code = drive.WriteParameter(module, table, row, raw);
+                return new byte[] { code };
+            });
+            if (!answered)
+                return false;
+            status = code;
+            return code == StandInDrive.StatusOK;
         }
 
         /// <summary>
-        /// Batch read: one IEC type and one raw value per address, in order.
+        /// Batch read: one IEC type and one raw value per address, in order. False, with empty
+        /// lists, when the drive has any of the addresses not.
         /// </summary>
         public bool GetVariables(List<clsMtr> mtrs, out List<IECDataTypes> types, out List<byte[]> values)
         {
+            List<IECDataTypes> readTypes = new List<IECDataTypes>();
+            List<byte[]> readValues = new List<byte[]>();
             types = new List<IECDataTypes>();
             values = new List<byte[]>();
-            return false;
+            if (mtrs == null)
+                return false;
+            bool answered = Request("GetVariables", mtrs.ConvertAll(delegate(clsMtr m) { return (object)m; }).ToArray(), delegate(StandInDrive drive)
+            {
+                List<byte> reply = new List<byte>();
+                foreach (clsMtr mtr in mtrs)
+                {
+                    StandInDrive.Variable variable = mtr == null ? null : drive.ResolveVariable(mtr.Module, mtr.Table, mtr.Row);
+                    if (variable == null)
+                        return null;
+                    byte[] raw = drive.ReadValue(variable);
+                    readTypes.Add((IECDataTypes)variable.Type);
+                    readValues.Add(raw);
+                    reply.Add((byte)variable.Type);
+                    reply.AddRange(raw);
+                }
+                return reply.ToArray();
+            });
+            if (answered)
+            {
+                types = readTypes;
+                values = readValues;
+            }
+            return answered;
         }
 
         /// <summary>
-        /// Resolves variable names to addresses.
+        /// Resolves variable names to addresses; false when a name is unknown to the drive.
         /// </summary>
         public bool GetVariableMtrs(List<string> names, out List<clsMtr> mtrs)
         {
+            List<clsMtr> found = new List<clsMtr>();
             mtrs = new List<clsMtr>();
-            return false;
+            if (names == null)
+                return false;
+            bool answered = Request("GetVariableMtrs", names.ConvertAll(delegate(string n) { return (object)n; }).ToArray(), delegate(StandInDrive drive)
+            {
+                List<byte> reply = new List<byte>();
+                foreach (string name in names)
+                {
+                    StandInDrive.Variable variable = drive.FindVariable(name);
+                    if (variable == null)
+                        return null;
+                    found.Add(new clsMtr(variable.Module, variable.Table, variable.Row));
+                    reply.AddRange(BitConverter.GetBytes(variable.Row));
+                }
+                return reply.ToArray();
+            });
+            if (answered)
+                mtrs = found;
+            return answered;
         }
 
         /// <summary>
         /// Reads a variable in drive byte order. Module 0: system variable; module 1: parameter
-        /// by ID.
+        /// by ID. Answered by the drive's MicroMemory.
         /// </summary>
         public bool ReadVariable(byte module, ushort id, byte subIndex, ref byte iecType, ref byte[] data)
         {
-            return false;
-        }
-
-        public bool ReadSystemVariable(ushort id, ref byte iecType, ref byte[] data)
-        {
-            return false;
+            byte type = 0;
+            byte[] raw = null;
+            bool answered = Request("ReadVariable", new object[] { module, id, subIndex }, delegate(StandInDrive drive)
+            {
+                return drive.Micro.ReadVariable(module, id, subIndex, ref type, ref raw) ? raw ?? new byte[0] : null;
+            });
+            if (answered)
+            {
+                iecType = type;
+                data = raw;
+            }
+            return answered;
         }
 
         /// <summary>
-        /// Writes a variable given in drive byte order.
+        /// Reads a system variable; answered by the drive's MicroMemory.
+        /// </summary>
+        public bool ReadSystemVariable(ushort id, ref byte iecType, ref byte[] data)
+        {
+            byte type = 0;
+            byte[] raw = null;
+            bool answered = Request("ReadSystemVariable", new object[] { id }, delegate(StandInDrive drive)
+            {
+                return drive.Micro.ReadSystemVariable(id, ref type, ref raw) ? raw ?? new byte[0] : null;
+            });
+            if (answered)
+            {
+                iecType = type;
+                data = raw;
+            }
+            return answered;
+        }
+
+        /// <summary>
+        /// Writes a variable given in drive byte order; answered by the drive's MicroMemory.
         /// </summary>
         public bool WriteVariable(byte module, ushort id, byte[] data)
         {
-            return false;
+            return Request("WriteVariable", new object[] { module, id, Hex(data) }, delegate(StandInDrive drive)
+            {
+                return drive.Micro.WriteVariable(module, id, data) ? new byte[0] : null;
+            });
         }
         #endregion
 
         #region Tool interface
+        /// <summary>
+        /// Opens a tool-interface session; handle gets its number.
+        /// </summary>
         public bool OpenTool(ref byte handle, ref byte status)
         {
-            return false;
+            byte opened = 0;
+            bool answered = Request("OpenTool", new object[0], delegate(StandInDrive drive)
+            {
+                opened = drive.OpenTool();
+                return new byte[] { StandInDrive.StatusOK, opened };
+            });
+            if (!answered)
+                return false;
+            handle = opened;
+            status = StandInDrive.StatusOK;
+            return true;
         }
 
         public bool CloseTool(byte handle, ref byte status)
         {
-            return false;
+            return ToolRequest("CloseTool", handle, new object[0], ref status, delegate(StandInDrive drive)
+            {
+                drive.CloseTool(handle);
+                return new byte[0];
+            });
         }
 
         /// <summary>
-        /// Makes the drive build its fault table for the masks and returns where it is.
+        /// Makes the drive build its fault table for the masks (mask1: 0x01 active faults, 0x02
+        /// history; mask2: fault categories) and returns where it is.
         /// </summary>
         public bool UpdateFaultHistory(byte handle, uint mask1, uint mask2, ref byte status, ref ushort module, ref ushort table)
         {
-            return false;
+            int builtModule = 0;
+            int builtTable = 0;
+            bool built = ToolRequest("UpdateFaultHistory", handle, new object[] { mask1, mask2 }, ref status, delegate(StandInDrive drive)
+            {
+                return drive.BuildFaultTable(mask1, mask2, out builtModule, out builtTable) ? new byte[] { (byte)(builtModule >> 8), (byte)builtModule, (byte)(builtTable >> 8), (byte)builtTable } : null;
+            });
+            if (built)
+            {
+                module = (ushort)builtModule;
+                table = (ushort)builtTable;
+            }
+            return built;
         }
 
         public bool ClearFaultHistory(byte handle, ref byte status)
         {
-            return false;
+            return ToolRequest("ClearFaultHistory", handle, new object[0], ref status, delegate(StandInDrive drive)
+            {
+                drive.ClearFaultHistory();
+                return new byte[0];
+            });
         }
 
         /// <summary>
-        /// Writes count 32-bit process data values from index.
+        /// Writes count 32-bit process data values (big-endian) from index.
         /// </summary>
         public bool WritePD(byte handle, byte index, byte count, byte[] data, ref byte status)
         {
-            return false;
+            return ToolRequest("WritePD", handle, new object[] { index, count, Hex(data) }, ref status, delegate(StandInDrive drive)
+            {
+                return drive.WriteProcessData(index, count, data) ? new byte[0] : null;
+            });
         }
 
+        /// <summary>
+        /// Reads count 32-bit process data values (big-endian) from index.
+        /// </summary>
         public bool ReadPD(byte handle, byte index, byte count, ref byte[] data, ref byte status)
         {
-            return false;
+            byte[] read = null;
+            bool answered = ToolRequest("ReadPD", handle, new object[] { index, count }, ref status, delegate(StandInDrive drive)
+            {
+                read = drive.ReadProcessData(index, count);
+                return read;
+            });
+            if (answered)
+                data = read;
+            return answered;
+        }
+
+        /// <summary>
+        /// A request of an open tool session: status 1, and false, for a handle the drive did not
+        /// open; else status 0 and what answer returns (null: refused).
+        /// </summary>
+        private bool ToolRequest(string name, byte handle, object[] arguments, ref byte status, Func<StandInDrive, byte[]> answer)
+        {
+            byte code = m_statusNoToolSession;
+            object[] frame = new object[arguments.Length + 1];
+            frame[0] = handle;
+            arguments.CopyTo(frame, 1);
+            bool answered = Request(name, frame, delegate(StandInDrive drive)
+            {
+                if (!drive.IsToolOpen(handle))
+                    return null;
+                code = StandInDrive.StatusOK;
+                return answer(drive);
+            });
+            status = code;
+            return answered;
         }
         #endregion
+
+        private static string Hex(byte[] data)
+        {
+            return data == null ? string.Empty : BitConverter.ToString(data).Replace("-", string.Empty);
+        }
     }
 
     /// <summary>
@@ -224,12 +467,19 @@ namespace EMI
         }
 
         /// <summary>
-        /// Downloads a file, e.g. "/flash0/application/appl1/define.vdb".
+        /// Downloads a file, e.g. "/flash0/application/appl1/define.vdb"; false when the drive has
+        /// no file at that path.
         /// </summary>
         public bool GetFile(string drivePath, out byte[] content)
         {
-            content = null;
-            return false;
+            byte[] file = null;
+            bool answered = m_emi != null && m_emi.Request("GetFile", new object[] { drivePath }, delegate(StandInDrive drive)
+            {
+                file = drive.GetFile(drivePath);
+                return file;
+            });
+            content = answered ? file : null;
+            return answered;
         }
     }
 }

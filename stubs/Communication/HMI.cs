@@ -1,6 +1,7 @@
 // Replacement for the maker's HMI library (not to be had): the HMI protocol object that runs on
 // a data link, with its frame events and diagnostic counters. Written from how 002_DCTDomain
-// uses it.
+// uses it. Each request of the EMI and DeviceScan replacements is one frame sent to the link's
+// stand-in drive (StandInDrive.cs) and one frame received from it.
 using System;
 using System.Data;
 using CommInterfaces;
@@ -79,6 +80,12 @@ namespace HMI
         /// </summary>
         private const int m_modeClosed = 0;
         private const int m_modeHMI = 1;
+
+        /// <summary>
+        /// HMIEventArgs.FrameType of a data frame and of a refusal.
+        /// </summary>
+        private const int m_frameBlock = 5;
+        private const int m_frameNak = 2;
         #endregion
 
         #region Fields
@@ -138,6 +145,14 @@ namespace HMI
 
         public void Close()
         {
+            StandIn.StandInDrive device = Device;
+            if (device != null)
+            {
+                lock (device)
+                {
+                    device.CloseLink();
+                }
+            }
             m_closed = true;
         }
 
@@ -169,6 +184,55 @@ namespace HMI
                     return 0;
                 return m_counters[index];
             }
+        }
+
+        /// <summary>
+        /// The stand-in drive of the link; null without one.
+        /// </summary>
+        internal StandIn.StandInDrive Device
+        {
+            get
+            {
+                IStandInLink link = m_link as IStandInLink;
+                return link == null ? null : link.Device;
+            }
+        }
+
+        /// <summary>
+        /// Sends one request frame and receives the drive's answer frame: answer runs under the
+        /// drive's lock and returns the answer bytes. False, with nothing sent, while the link is
+        /// closed; false, counted as an error, when the drive gives no answer (answer returns
+        /// null or throws).
+        /// </summary>
+        internal bool Transfer(byte[] request, Func<StandIn.StandInDrive, byte[]> answer)
+        {
+            StandIn.StandInDrive device = Device;
+            if (m_closed || device == null)
+                return false;
+            Count(DiagnosticCounter.MessagesSent);
+            ReportFrame(HMIEventArgs.Sent, m_frameBlock, request);
+            byte[] reply;
+            try
+            {
+                lock (device)
+                {
+                    reply = answer(device);
+                }
+            }
+            catch (Exception e)
+            {
+                ReportDebugInfo("No answer: " + e.Message);
+                reply = null;
+            }
+            if (reply == null)
+            {
+                Count(DiagnosticCounter.Errors);
+                ReportFrame(HMIEventArgs.Received, m_frameNak, new byte[0]);
+                return false;
+            }
+            Count(DiagnosticCounter.MessagesReceived);
+            ReportFrame(HMIEventArgs.Received, m_frameBlock, reply);
+            return true;
         }
 
         /// <summary>

@@ -1,5 +1,7 @@
 // Replacement for the maker's Serial library (not to be had): serial link settings and the
-// serial data link. Written from how 002_DCTDomain uses them.
+// serial data link. Written from how 002_DCTDomain uses them. No serial port is opened: the
+// ports are those of the stand-in drives' device files (StandInDrive.cs), and a link reaches
+// the drive whose device file names its port.
 using System;
 using System.Collections.Generic;
 using CommInterfaces;
@@ -35,7 +37,13 @@ namespace Serial
         /// </summary>
         public string[] SerialPortNames
         {
-            get { return new string[0]; }
+            get
+            {
+                List<string> names = new List<string>();
+                foreach (KeyValuePair<string, string> port in StandIn.StandInDrive.SerialPorts())
+                    names.Add(port.Key);
+                return names.ToArray();
+            }
         }
 
         /// <summary>
@@ -76,12 +84,18 @@ namespace Serial
         }
 
         /// <summary>
-        /// The friendly name of a port.
+        /// The friendly name of a port: "device name (port)"; the port name itself when no device
+        /// file names it.
         /// </summary>
         public string GetSerialPortFriendlyName(string portName)
         {
             if (portName == null)
                 return string.Empty;
+            foreach (KeyValuePair<string, string> port in StandIn.StandInDrive.SerialPorts())
+            {
+                if (port.Key == portName)
+                    return port.Value + " (" + port.Key + ")";
+            }
             return portName;
         }
         #endregion
@@ -90,17 +104,27 @@ namespace Serial
     /// <summary>
     /// A serial data link.
     /// </summary>
-    public class SerialComm : IDataLinkLayer
+    public class SerialComm : IDataLinkLayer, IStandInLink
     {
         private SerialPortSettings m_settings;
+        private StandIn.StandInDrive m_device;
 
         public event ErrorEventDelegate ErrorInfoEvent;
 
+        /// <summary>
+        /// Opens the port; IOException when no drive answers on it.
+        /// </summary>
         public SerialComm(SerialPortSettings settings)
         {
             if (settings == null)
                 throw new ArgumentNullException("settings");
             m_settings = settings;
+            m_device = StandIn.StandInDrive.OpenSerial(settings.PortName);
+        }
+
+        StandIn.StandInDrive IStandInLink.Device
+        {
+            get { return m_device; }
         }
 
         public string GetDataLinkName()

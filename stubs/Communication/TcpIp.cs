@@ -1,5 +1,6 @@
 // Replacement for the maker's TcpIp library (not to be had): Ethernet link settings and the
-// TCP data link. Written from how 002_DCTDomain uses them.
+// TCP data link. Written from how 002_DCTDomain uses them. No socket is opened: a link reaches
+// the stand-in drive whose device file names its address and port (StandInDrive.cs).
 using System;
 using CommInterfaces;
 
@@ -50,17 +51,27 @@ namespace TcpIp
     /// <summary>
     /// A TCP data link.
     /// </summary>
-    public class TCPComm : IDataLinkLayer
+    public class TCPComm : IDataLinkLayer, IStandInLink
     {
         private TCPCommSettings m_settings;
+        private StandIn.StandInDrive m_device;
 
         public event ErrorEventDelegate ErrorInfoEvent;
 
+        /// <summary>
+        /// Connects; IOException when no drive answers at the address and port.
+        /// </summary>
         public TCPComm(TCPCommSettings settings)
         {
             if (settings == null)
                 throw new ArgumentNullException("settings");
             m_settings = settings;
+            m_device = StandIn.StandInDrive.OpenEthernet(settings.IPAddress, settings.Port);
+        }
+
+        StandIn.StandInDrive IStandInLink.Device
+        {
+            get { return m_device; }
         }
 
         /// <summary>

@@ -1085,9 +1085,10 @@ namespace DCTDomain
         /// <returns></returns>
         public bool StartDrive()
         {
-            // This only checks the state and sends nothing to the drive.
+            // A Mondeo drive gets the control word with the run bit; a micro drive is sent
+            // nothing.
             if (this.IsOnline && IsCommunicationCreated)
-                return true;
+                return CommunicationSettings.Model != DriveModel.Mondeo || WriteControlWord(true);
             else
                 return false;
         }
@@ -1098,10 +1099,25 @@ namespace DCTDomain
         /// <returns></returns>
         public bool StopDrive()
         {
+            // A Mondeo drive gets the control word without the run bit; a micro drive is sent
+            // nothing.
             if (IsOnline && IsCommunicationCreated)
-                return true;
+                return CommunicationSettings.Model != DriveModel.Mondeo || WriteControlWord(false);
             else
                 return false;
+        }
+
+        /// <summary>
+        /// Writes the Mondeo control word (process data 1) as DriveCommunication builds it: bit 0
+        /// run, bit 1 the counterclockwise direction, bits 8 and 9 PC control.
+        /// </summary>
+        private bool WriteControlWord(bool run)
+        {
+            UInt32 controlWord = (1 << 8) | (1 << 9);
+            if (run) controlWord |= (1 << 0);
+            if (GetMotorDirection() == (int)Directions.CounterClockwise) controlWord |= (1 << 1);
+            byte[] data = { (byte)(controlWord >> 24), (byte)(controlWord >> 16), (byte)(controlWord >> 8), (byte)controlWord };
+            return WriteProcessData(1, 1, data);
         }
 
         /// <summary>
@@ -1551,7 +1567,9 @@ namespace DCTDomain
         /// <returns></returns>
         public bool ResetDrive()
         {
-            // This always returns true and sends nothing to the drive.
+            // Sends the fault reset of the drive model (ClearActiveFaultsFromDrive) and always
+            // returns true.
+            ClearActiveFaultsFromDrive();
             return true;
 
         }
