@@ -20,7 +20,7 @@ namespace FileHandler
     /// IEC type and its byte size, both 16-bit little-endian. The row count is not in the image;
     /// it comes from the table list. Rows follow back to back, RowSize bytes each, and inside a row
     /// the columns sit back to back in descriptor order, each value in the byte order of
-    /// CommUtils.IECTypeConverter (big-endian).
+    /// CommUtils.IECTypeConverter (little-endian).
     /// </summary>
     public class VBNFile : VFile
     {

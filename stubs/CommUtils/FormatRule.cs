@@ -349,7 +349,7 @@ namespace CommUtils
         }
 
         /// <summary>
-        /// Shows a special type value (raw, big-endian) with this format string; an empty format
+        /// Shows a special type value (raw, little-endian) with this format string; an empty format
         /// string gives the type's default rendering.
         /// </summary>
         internal static string Format(SpecialDataTypeFormatInfo info, byte[] raw, string format)

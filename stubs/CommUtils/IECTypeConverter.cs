@@ -1,6 +1,7 @@
 // Replacement for the maker's CommUtils library (not to be had): converts between text and
-// IEC-typed raw bytes. Raw values are big-endian, the order the Mondeo drive sends; micro
-// drives send the opposite order and their callers swap with Endianness.SwapBytes first.
+// IEC-typed raw bytes. Raw values are little-endian, the order the Mondeo drive sends and the
+// order micro drives keep in memory; variables that micro drives send by ID come in the
+// opposite order, and their callers swap them with Endianness.SwapBytes first.
 using System;
 using System.Globalization;
 using System.Text;
@@ -63,7 +64,7 @@ namespace CommUtils
             if (typeSize == 0 || size != typeSize)
                 return false;
             ulong bits = 0;
-            for (int i = 0; i < size; i++)
+            for (int i = size - 1; i >= 0; i--)
                 bits = (bits << 8) | data[offset + i];
             switch (iecType)
             {
@@ -79,7 +80,7 @@ namespace CommUtils
         }
 
         /// <summary>
-        /// Decodes a special type value (raw, big-endian, laid out as info's members) as text,
+        /// Decodes a special type value (raw, little-endian, laid out as info's members) as text,
         /// shown with format, or with info's own format string when format is empty (syntax in
         /// FormatRuleManager). False when the value is too short or cannot be shown.
         /// </summary>
@@ -151,7 +152,7 @@ namespace CommUtils
                 bits = (ulong)number;
             }
             byte[] result = new byte[size];
-            for (int i = size - 1; i >= 0; i--)
+            for (int i = 0; i < size; i++)
             {
                 result[i] = (byte)bits;
                 bits >>= 8;

@@ -130,7 +130,7 @@ namespace CommUtils
 
     /// <summary>
     /// The layout of one special data type (its members) and its default format string.
-    /// Values are big-endian, members at their offsets; Size is the end of the last member.
+    /// Values are little-endian, members at their offsets; Size is the end of the last member.
     /// </summary>
     public class SpecialDataTypeFormatInfo
     {

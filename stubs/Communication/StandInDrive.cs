@@ -613,7 +613,7 @@ namespace StandIn
         }
 
         /// <summary>
-        /// The raw (big-endian) value of a variable; a bound variable shows the first active
+        /// The raw (little-endian) value of a variable; a bound variable shows the first active
         /// fault's code or ID (0 without one).
         /// </summary>
         internal byte[] ReadValue(Variable variable)
@@ -723,7 +723,7 @@ namespace StandIn
         }
 
         /// <summary>
-        /// Text as raw big-endian bytes of type; a string is padded with zeros (or cut) to size.
+        /// Text as raw little-endian bytes of type; a string is padded with zeros (or cut) to size.
         /// </summary>
         internal static byte[] Encode(string text, int type, int size)
         {

@@ -149,9 +149,9 @@ namespace DCT.Tests
         }
 
         [Theory]
-        [InlineData(3, "FF-38", -200)]          // INT, big-endian
-        [InlineData(6, "FF-38", 65336)]         // UINT
-        [InlineData(10, "00-01-E2-40", 12.3456)] // REAL4 holds the value times 10000
+        [InlineData(3, "38-FF", -200)]          // INT, little-endian
+        [InlineData(6, "38-FF", 65336)]         // UINT
+        [InlineData(10, "40-E2-01-00", 12.3456)] // REAL4 holds the value times 10000
         [InlineData(3, "FF", 0)]                // wrong length reads as 0
         public void CapturedValueDecodesFromRawBytes(ushort iecType, string hex, double expected)
         {

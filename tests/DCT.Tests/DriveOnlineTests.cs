@@ -390,7 +390,7 @@ namespace DCT.Tests
                 new VBNColumn { Name = "Var_TABLE", IECType = 3, Size = 2 },
                 new VBNColumn { Name = "Var", IECType = 3, Size = 2 }
             };
-            byte[] menu = new VBNFile(100, new VBNHeader(1, 6, columns, 3, 1), new byte[] { 0, 0, 0, 150, 0, 0 }).GetAsBinary();
+            byte[] menu = new VBNFile(100, new VBNHeader(1, 6, columns, 3, 1), new byte[] { 0, 0, 150, 0, 0, 0 }).GetAsBinary();
             using (ZipOutputStream zip = new ZipOutputStream(File.Create(vcx)))
             {
                 foreach (KeyValuePair<string, byte[]> entry in new Dictionary<string, byte[]>

@@ -19,7 +19,7 @@ namespace DCT.Tests
             (byte)'I', (byte)'D', 0, 3, 0, 2, 0,
             (byte)'V', 0, 9, 0, 6, 0,
             0xFF, 0xFF, (byte)'d', (byte)'a', (byte)'t', (byte)'e', 0, 0,
-            0x00, 0x2A, (byte)'x', 0, 0, 0, 0, 0
+            0x2A, 0x00, (byte)'x', 0, 0, 0, 0, 0
         };
 
         private static string TempFolder()

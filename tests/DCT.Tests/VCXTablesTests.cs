@@ -41,7 +41,7 @@ namespace DCT.Tests
                 { "Languages/100.vdb", Vdb("TEXTS", new[] { "Text" }, new[] { "rpm" }, new[] { "Speed" }, new[] { "Ramp" }) },
                 { "Languages/101.vdb", Vdb("TEXTS", new[] { "Text" }, new[] { "U/min" }, new[] { "Drehzahl" }) },
                 { "Tables/120.vbn", new VBNFile(120, new VBNHeader(1, 6, new List<VBNColumn> { Column("Var", 6, 2), Column("Text", 9, 4) }, 2, 2),
-                    new byte[] { 0x01, 0x02, (byte)'a', (byte)'b', 0, 0, 0x00, 0x07, (byte)'c', 0, 0, 0 }).GetAsBinary() },
+                    new byte[] { 0x02, 0x01, (byte)'a', (byte)'b', 0, 0, 0x07, 0x00, (byte)'c', 0, 0, 0 }).GetAsBinary() },
             };
             foreach (KeyValuePair<string, byte[]> file in files)
             {
