@@ -16,35 +16,14 @@ namespace DCT.Tests
     /// The micro jobs against the stand-in micro drive (Devices/Micro.xml): identification, tree
     /// upload from its memory image, values by ID, status and fault reset.
     /// </summary>
-    public class DriveMicroTests : DriveOnlineTestBase, IDisposable
+    public class DriveMicroTests : DriveOnlineTestBase
     {
-        private readonly List<Drive> m_microDrives = new List<Drive>();
-
-        void IDisposable.Dispose()
-        {
-            foreach (Drive drive in m_microDrives)
-                drive.GoOffline();
-            Dispose();
-        }
-
         /// <summary>
         /// A drive linked to the stand-in micro drive (COM5 or 127.0.0.1:10010) and identified.
         /// </summary>
         private Drive ConnectMicro(bool online = true, bool serial = false)
         {
-            Drive drive = new Drive(DriveProperties.DriveType.Drive);
-            m_microDrives.Add(drive);
-            CommunicationSettings settings = drive.CommunicationSettings;
-            settings.Media = serial ? CommunicationSettings.CommunicationType.Serial : CommunicationSettings.CommunicationType.Ethernet;
-            settings.ComPort = "COM5";
-            settings.Baudrate = 115200;
-            settings.IP = "127.0.0.1";
-            settings.Port = "10010";
-            Assert.True(drive.CreateCommunication());
-            settings.Info = drive.CheckDriveInformation();
-            if (online)
-                Assert.True(drive.GoOnline());
-            return drive;
+            return Connect(online, serial, "COM5", "10010");
         }
 
         private static string[] Rows(DataTable table)

@@ -59,19 +59,19 @@ namespace DCT.Tests
         }
 
         /// <summary>
-        /// A drive linked to the stand-in Mondeo drive and identified; online when asked (the
-        /// status thread then polls it).
+        /// A drive linked to a stand-in drive (by default the Mondeo one) and identified; online
+        /// when asked (the status thread then polls it).
         /// </summary>
-        protected Drive Connect(bool online = true, bool serial = false)
+        protected Drive Connect(bool online = true, bool serial = false, string comPort = "COM7", string port = "10001")
         {
             Drive drive = new Drive(DriveProperties.DriveType.Drive);
             m_drives.Add(drive);
             CommunicationSettings settings = drive.CommunicationSettings;
             settings.Media = serial ? CommunicationSettings.CommunicationType.Serial : CommunicationSettings.CommunicationType.Ethernet;
-            settings.ComPort = "COM7";
+            settings.ComPort = comPort;
             settings.Baudrate = 115200;
             settings.IP = "127.0.0.1";
-            settings.Port = "10001";
+            settings.Port = port;
             Assert.True(drive.CreateCommunication());
             settings.Info = drive.CheckDriveInformation();
             if (online)
