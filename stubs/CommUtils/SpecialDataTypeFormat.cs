@@ -92,39 +92,11 @@ namespace CommUtils
     /// A format string loaded from a drive text table cell (module/table/row), linked from a
     /// format rule or a special format number.
     /// </summary>
-    public class FormatterString
+    public class FormatterString : FormatterText
     {
-        private int m_module;
-        private int m_table;
-        private int m_row;
-        private string m_value;
-
         public FormatterString(int module, int table, int row, string value)
+            : base(module, table, row, value)
         {
-            m_module = module;
-            m_table = table;
-            m_row = row;
-            m_value = value ?? string.Empty;
-        }
-
-        public int Module
-        {
-            get { return m_module; }
-        }
-
-        public int Table
-        {
-            get { return m_table; }
-        }
-
-        public int Row
-        {
-            get { return m_row; }
-        }
-
-        public string Value
-        {
-            get { return m_value; }
         }
     }
 
@@ -345,11 +317,7 @@ namespace CommUtils
         /// </summary>
         public void AddFormatterString(int module, int table, int row, string formatString)
         {
-            lock (m_lock)
-            {
-                m_formatterStrings.RemoveAll(delegate(FormatterString f) { return f.Module == module && f.Table == table && f.Row == row; });
-                m_formatterStrings.Add(new FormatterString(module, table, row, formatString));
-            }
+            Replace(m_formatterStrings, new FormatterString(module, table, row, formatString));
         }
 
         /// <summary>
@@ -357,11 +325,7 @@ namespace CommUtils
         /// </summary>
         public void AddFormatterText(int module, int table, int row, string text)
         {
-            lock (m_lock)
-            {
-                m_formatterTexts.RemoveAll(delegate(FormatterText f) { return f.Module == module && f.Table == table && f.Row == row; });
-                m_formatterTexts.Add(new FormatterText(module, table, row, text));
-            }
+            Replace(m_formatterTexts, new FormatterText(module, table, row, text));
         }
 
         /// <summary>
@@ -385,15 +349,7 @@ namespace CommUtils
         /// </summary>
         internal string GetFormatterString(int module, int table, int row)
         {
-            lock (m_lock)
-            {
-                foreach (FormatterString f in m_formatterStrings)
-                {
-                    if (f.Module == module && f.Table == table && f.Row == row)
-                        return f.Value;
-                }
-                return null;
-            }
+            return Find(m_formatterStrings, module, table, row);
         }
 
         /// <summary>
@@ -401,9 +357,29 @@ namespace CommUtils
         /// </summary>
         internal string GetFormatterText(int module, int table, int row)
         {
+            return Find(m_formatterTexts, module, table, row);
+        }
+
+        /// <summary>
+        /// Stores the entry, replacing an earlier one of the same module/table/row.
+        /// </summary>
+        private void Replace<T>(List<T> entries, T entry) where T : FormatterText
+        {
             lock (m_lock)
             {
-                foreach (FormatterText f in m_formatterTexts)
+                entries.RemoveAll(delegate(T f) { return f.Module == entry.Module && f.Table == entry.Table && f.Row == entry.Row; });
+                entries.Add(entry);
+            }
+        }
+
+        /// <summary>
+        /// The value of the entry of module/table/row, or null.
+        /// </summary>
+        private string Find<T>(List<T> entries, int module, int table, int row) where T : FormatterText
+        {
+            lock (m_lock)
+            {
+                foreach (T f in entries)
                 {
                     if (f.Module == module && f.Table == table && f.Row == row)
                         return f.Value;
