@@ -73,11 +73,6 @@ namespace CommUtils
         {
             get { return m_padding; }
         }
-
-        internal bool HasTextLink
-        {
-            get { return m_textLink != null; }
-        }
         #endregion
 
         #region Public methods

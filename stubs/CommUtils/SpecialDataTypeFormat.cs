@@ -304,11 +304,6 @@ namespace CommUtils
                 }
             }
         }
-
-        internal ConvPairTables ConvPairTables
-        {
-            get { return m_convPairTables; }
-        }
         #endregion
 
         #region Methods

@@ -42,14 +42,6 @@ namespace EMI
         }
 
         /// <summary>
-        /// The HMI link the messages go over.
-        /// </summary>
-        internal HMIMain HMILink
-        {
-            get { return m_hmi; }
-        }
-
-        /// <summary>
         /// Reads up to length bytes of micro memory at address. memoryType: 2 flash, 3 RAM,
         /// 8 EEPROM. The reply holds each 16-bit word byte-swapped.
         /// </summary>

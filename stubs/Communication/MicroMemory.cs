@@ -124,7 +124,6 @@ namespace StandIn
         #region Fields
         private static readonly IECTypeConverter m_converter = new IECTypeConverter();
 
-        private StandInDrive m_drive;
         private Dictionary<byte, byte[]> m_memories = new Dictionary<byte, byte[]>();
         private List<MicroModule> m_modules = new List<MicroModule>();
         private List<MicroVariable> m_variables = new List<MicroVariable>();
@@ -137,7 +136,6 @@ namespace StandIn
         /// </summary>
         internal MicroMemory(StandInDrive drive, XmlElement device)
         {
-            m_drive = drive;
             XmlElement micro = (XmlElement)device.SelectSingleNode("Micro");
             if (micro == null)
                 return;

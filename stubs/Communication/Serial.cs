@@ -131,15 +131,5 @@ namespace Serial
         {
             return m_settings.PortName;
         }
-
-        /// <summary>
-        /// Passes a link error to the subscribers.
-        /// </summary>
-        internal void ReportError(string info)
-        {
-            ErrorEventDelegate handler = ErrorInfoEvent;
-            if (handler != null)
-                handler(this, info);
-        }
     }
 }

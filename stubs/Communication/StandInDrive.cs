@@ -148,8 +148,6 @@ namespace StandIn
 
         private static readonly IECTypeConverter m_converter = new IECTypeConverter();
 
-        private string m_path;
-        private string m_name = string.Empty;
         private string m_mCode = string.Empty;
         private ushort m_deviceType;
         private Dictionary<int, ushort[]> m_identificationStructures = new Dictionary<int, ushort[]>();
@@ -289,8 +287,6 @@ namespace StandIn
         #region Loading
         private StandInDrive(string path, XmlElement device)
         {
-            m_path = path;
-            m_name = device.GetAttribute("Name");
             XmlElement identification = (XmlElement)device.SelectSingleNode("Identification");
             if (identification != null)
             {
@@ -436,11 +432,6 @@ namespace StandIn
         #endregion
 
         #region Identity
-        internal string Name
-        {
-            get { return m_name; }
-        }
-
         internal string MCode
         {
             get { return m_mCode; }

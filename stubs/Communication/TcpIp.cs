@@ -15,16 +15,12 @@ namespace TcpIp
         #region Fields
         private string m_ipAddress;
         private int m_port;
-        private int m_maxFrameSize;
-        private int m_tries;
         #endregion
 
         public TCPCommSettings(string ipAddress, int port, int maxFrameSize, int tries)
         {
             m_ipAddress = ipAddress ?? string.Empty;
             m_port = port;
-            m_maxFrameSize = maxFrameSize;
-            m_tries = tries;
         }
 
         internal string IPAddress
@@ -35,16 +31,6 @@ namespace TcpIp
         internal int Port
         {
             get { return m_port; }
-        }
-
-        internal int MaxFrameSize
-        {
-            get { return m_maxFrameSize; }
-        }
-
-        internal int Tries
-        {
-            get { return m_tries; }
         }
     }
 
@@ -80,16 +66,6 @@ namespace TcpIp
         public string GetDataLinkName()
         {
             return m_settings.IPAddress + ":" + m_settings.Port;
-        }
-
-        /// <summary>
-        /// Passes a link error to the subscribers.
-        /// </summary>
-        internal void ReportError(string info)
-        {
-            ErrorEventDelegate handler = ErrorInfoEvent;
-            if (handler != null)
-                handler(this, info);
         }
     }
 }

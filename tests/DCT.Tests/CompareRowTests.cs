@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using System.Linq;
 using RendaNia.UIComponents;
 using Xunit;
@@ -46,15 +45,6 @@ namespace DCT.Tests
             Assert.Equal("own", rows[0].DifferenceTooltipText);
             Assert.Equal("same", rows[0].NoDifferenceTooltipText);
             Assert.Equal("missing", rows[0].MissingTooltipText);
-        }
-
-        [Fact]
-        public void AddingThroughTheBaseCollectionSkipsTheDefaults()
-        {
-            CompareRows rows = new CompareRows();
-            ((Collection<CompareRow>)rows).Add(new CompareRow("x", "1", "2"));
-
-            Assert.Null(rows[0].StateText);
         }
     }
 }

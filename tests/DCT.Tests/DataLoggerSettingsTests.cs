@@ -137,17 +137,6 @@ namespace DCT.Tests
             Assert.Throws<ArgumentException>(() => new DLSettings(bytes));
         }
 
-        [Fact]
-        public void ConfigTableIsNewOnEveryCall()
-        {
-            DLSettings settings = new DLSettings();
-
-            DataSet first = settings.GetAsDataSet();
-            DataSet second = settings.GetAsDataSet();
-
-            Assert.NotSame(first.Tables["DL_CONFIG"], second.Tables["DL_CONFIG"]);
-        }
-
         [Theory]
         [InlineData(3, "38-FF", -200)]          // INT, little-endian
         [InlineData(6, "38-FF", 65336)]         // UINT

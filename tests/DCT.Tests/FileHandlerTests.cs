@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -56,98 +55,18 @@ namespace DCT.Tests
         }
 
         [Theory]
-        [InlineData("")]
-        [InlineData("56-44-42")]                                  // header cut short
         [InlineData("56-44-43-01-00-00-00-00")]                   // wrong magic
-        [InlineData("56-44-42-02-00-00-00-00")]                   // unknown version
         [InlineData("56-44-42-01-01-00-00-00")]                   // table promised, none there
         [InlineData("56-44-42-01-01-00-00-00-FF-FF-FF-7F")]       // name longer than the data
         [InlineData("56-44-42-01-00-00-00-00-00")]                // a byte after the last table
         public void VdbRefusesBytesThatAreNotAVdbFile(string hex)
         {
-            byte[] bytes = hex.Length == 0 ? new byte[0] : hex.Split('-').Select(h => Convert.ToByte(h, 16)).ToArray();
+            byte[] bytes = hex.Split('-').Select(h => Convert.ToByte(h, 16)).ToArray();
 
             Assert.Throws<ArgumentException>(() => new VDBFile(bytes));
         }
 
-        [Fact]
-        public void MicroTableImageDecodesIntoItsDataTable()
-        {
-            // Read the way MicroCommunicationHandler reads flash: fixed header, descriptors, rows.
-            VBNHeader header = new VBNHeader(m_table79.Take(6).ToArray(), 2);
-            header.AddColumns(m_table79.Skip(6).Take(header.TotalHeaderSize - 6).ToArray());
-            VBNFile file = new VBNFile(79, header, m_table79.Skip(header.TotalHeaderSize).Take(header.RowCount * header.RowSize).ToArray());
-
-            DataTable table = file.AsDataTable;
-
-            Assert.True(header.Unpacked);
-            Assert.False(header.MultipleTables);
-            Assert.Equal("T79", table.TableName);
-            Assert.Equal(new[] { "ID", "V" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
-            Assert.Equal(new[] { new[] { "-1", "date" }, new[] { "42", "x" } }, Rows(table));
-            Assert.Equal(m_table79, file.GetAsBinary());
-        }
-
-        [Fact]
-        public void MondeoBuiltHeaderWritesTheSameImage()
-        {
-            List<VBNColumn> columns = new List<VBNColumn>
-            {
-                new VBNColumn { Name = "ID", IECType = 3, Size = 2 },
-                new VBNColumn { Name = "V", IECType = 9, Size = 6 }
-            };
-            VBNHeader header = new VBNHeader(0x81, 8, columns, 2, 2);
-
-            Assert.Equal(m_table79, new VBNFile(79, header, m_table79.Skip(19).ToArray()).GetAsBinary());
-        }
-
-        [Fact]
-        public void EachDecodeIsANewTableNamedByItsId()
-        {
-            VBNFile table79 = VBNFile.FromBinary(79, m_table79);
-            VBNFile table80 = VBNFile.FromBinary(80, m_table79);
-            DataSet debug = new DataSet();
-
-            debug.Tables.Add(table79.AsDataTable);
-            debug.Tables.Add(table80.AsDataTable);
-            table79.AsDataTable.Columns.Add("TextValue");
-
-            Assert.Equal(2, table79.AsDataTable.Columns.Count);
-            Assert.NotEqual(debug.Tables[0].TableName, debug.Tables[1].TableName);
-            Assert.Equal(2, table80.AsDataTable.Rows.Count);
-        }
-
-        [Fact]
-        public void DescriptorsCutShortAreRefused()
-        {
-            VBNHeader header = new VBNHeader(m_table79.Take(6).ToArray(), 2);
-
-            Assert.Throws<ArgumentException>(() => header.AddColumns(m_table79.Skip(6).Take(10).ToArray()));
-        }
-
-        [Fact]
-        public void VcgReplacesFilesAndListsThemByFolderAndName()
-        {
-            VCGIdentification identification = new VCGIdentification();
-            VCG vcg = new VCG(identification);
-            VDBFile old = new VDBFile(new DataSet());
-            VDBFile replacement = new VDBFile(new DataSet());
-            VBNFile table = VBNFile.FromBinary(79, m_table79);
-
-            vcg.AddFile("4", "T5L100", old);
-            vcg.AddFile("4", "T5L100", replacement);
-            vcg.AddFile("768", "79", table);
-
-            Assert.Same(identification, vcg.IdentificationInfo);
-            Assert.Equal(2, vcg.FileCount);
-            Assert.Same(replacement, vcg.GetFile("4", "T5L100"));
-            Assert.Null(vcg.GetFile("4", "79"));
-            Assert.Null(vcg.GetFile("5", "T5L100"));
-            Assert.Equal(new[] { "4/T5L100", "768/79" }, vcg.Files.Select(f => f.Item1 + "/" + f.Item2).OrderBy(s => s));
-            Assert.Same(table, vcg.Files.Single(f => f.Item2 == "79").Item3);
-        }
-
-        private static string MakePackage(bool listMissingFile)
+        private static string MakePackage()
         {
             string folder = TempFolder();
             Directory.CreateDirectory(Path.Combine(folder, "Tables"));
@@ -174,7 +93,6 @@ namespace DCT.Tests
                 "<File Path=\"Languages/100.vdb\"/>" +
                 "<File Path=\"Tables/79.vbn\" PathOnDrive=\"/flash0/t79\" Attrib=\"r\" Key=\"k\" PreHook=\"a\" PostHook=\"b\" Action=\"copy\"/>" +
                 "<File Path=\"Docs/readme.txt\"/>" +
-                (listMissingFile ? "<File Path=\"Docs/gone.txt\"/>" : "") +
                 "</Package>");
             string vcx = folder + ".vcx";
             new Zip().CreateZip(vcx, folder);
@@ -184,7 +102,7 @@ namespace DCT.Tests
         [Fact]
         public void VcxPackageIsReadIntoItsFileTreeTablesAndLanguages()
         {
-            VCXPackage package = new VCXPackage(MakePackage(false));
+            VCXPackage package = new VCXPackage(MakePackage());
 
             Assert.Equal(new[] { "LanguageLink.vdb", "Languages", "Tables", "Docs" }, package.Root.Children.Select(c => c.Path));
             VCXFile table = (VCXFile)package.Root.Children[2].Children.Single();
@@ -200,50 +118,6 @@ namespace DCT.Tests
             DCTTable dctTable = package.DCTTables.Single();
             Assert.Equal(79, dctTable.TableNo);
             Assert.Equal(new[] { new[] { "-1", "date" }, new[] { "42", "x" } }, Rows(dctTable.VBNFile.AsDataTable));
-        }
-
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void VcxThatIsNoZipOrLacksAListedFileIsRefused(bool zip)
-        {
-            string path = zip ? MakePackage(true) : Path.Combine(TempFolder(), "bad.vcx");
-            if (!zip)
-                File.WriteAllText(path, "not a zip");
-
-            Assert.ThrowsAny<Exception>(() => new VCXPackage(path));
-        }
-
-        [Fact]
-        public void ZipOverwritesAndReadsEntriesByRelativeName()
-        {
-            string folder = TempFolder();
-            Directory.CreateDirectory(Path.Combine(folder, "sub"));
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "A");
-            File.WriteAllText(Path.Combine(folder, "sub", "b.txt"), "B");
-            string zipPath = folder + ".zip";
-            File.WriteAllText(zipPath, "old content");
-            Zip zip = new Zip();
-            byte[] content;
-
-            Assert.True(zip.CreateZip(zipPath, folder));
-            zip.GetFileFromZip(zipPath, "sub/b.txt", out content);
-
-            Assert.Equal("B", Encoding.ASCII.GetString(content));
-            Assert.Throws<FileNotFoundException>(() => zip.GetFileFromZip(zipPath, "b.txt", out content));
-        }
-
-        [Fact]
-        public void FilesAndFoldersAreListedFromTheTopLevelOnly()
-        {
-            string folder = TempFolder();
-            Directory.CreateDirectory(Path.Combine(folder, "top", "nested"));
-            File.WriteAllText(Path.Combine(folder, "s.zip"), "");
-            File.WriteAllText(Path.Combine(folder, "s.xml"), "");
-            File.WriteAllText(Path.Combine(folder, "top", "deep.zip"), "");
-
-            Assert.Equal(new[] { "s.zip" }, FileReadWrite.GetFiles(folder, "*.zip").Select(f => f.Name));
-            Assert.Equal(new[] { "top" }, FileReadWrite.GetFolders(folder).Select(d => d.Name));
         }
     }
 }

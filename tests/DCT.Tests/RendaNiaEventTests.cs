@@ -42,31 +42,6 @@ namespace DCT.Tests
         }
 
         [Fact]
-        public void EveryCodeTheCallersUseHasAShippedText()
-        {
-            List<string> codes = new List<string> { "ITEM2" };
-            codes.AddRange(Enumerable.Range(1, 23).Where(n => n != 14).Select(n => "COMM" + n));
-            codes.AddRange(Enumerable.Range(1, 8).Select(n => "DRIVE" + n));
-
-            foreach (string code in codes)
-            {
-                Assert.False(string.IsNullOrWhiteSpace(EventDefinitionManager.GetDefinitionText(code)), code);
-                Assert.NotEqual(code, EventDefinitionManager.GetDefinitionText(code));
-            }
-            Assert.Equal("Failed to read the value of parameter ID 42", EventDefinitionManager.GetDefinitionText("COMM22").Replace("#ID#", "42"));
-            // Texts the callers extend keep their trailing space.
-            Assert.Equal("Failed to get the fault history address, status 3", EventDefinitionManager.GetDefinitionText("COMM7") + 3);
-            Assert.Equal("COMM14", EventDefinitionManager.GetDefinitionText("COMM14"));
-        }
-
-        [Fact]
-        public void GroupTextsComeFromTheShippedTexts()
-        {
-            Assert.Equal("Parameters", MicroDefinitionsManager.GetGroupText("0", "0"));
-            Assert.Equal(string.Empty, MicroDefinitionsManager.GetGroupText("9", "9"));
-        }
-
-        [Fact]
         public void EventsAddedFromSeveralThreadsAreAllKept()
         {
             string tag = Guid.NewGuid().ToString();

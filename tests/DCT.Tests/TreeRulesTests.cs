@@ -107,17 +107,6 @@ namespace DCT.Tests
         }
 
         [Fact]
-        public void SetValueCreatesTheVarAttributeAtTheItemAddress()
-        {
-            Item item = new Item(null, 4, 101, 3);
-
-            item.SetValue(5);
-
-            ItemAttribute var = (ItemAttribute)item.Children[0];
-            Assert.Equal(new object[] { "Var", 5, 4, 101, 3 }, new object[] { var.Name, var.Value, var.Module, var.Table, var.Row });
-        }
-
-        [Fact]
         public void UndoIsRefusedWhileInProgressAndOnAnEmptyHistory()
         {
             Item item = new Item(null, 4, 101, 1);

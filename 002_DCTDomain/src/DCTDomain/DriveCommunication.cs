@@ -2655,7 +2655,7 @@ namespace DCTDomain
             List<clsMtr> mtrList = new List<clsMtr>();
             foreach (DLSignal signal in settings.Signals)
             {
-                // VTR signals are not checked against the device.
+                // RAM signals are not checked against the device.
                 if (signal.ActualCategory == SignalCategoryType.RAM)
                     continue;
 

@@ -19,13 +19,9 @@ namespace RendaNia.EventReporting
             TreeLoading
         }
 
-        #region Private members
-
         private String m_text;
         private String m_driveName;
         private EventType m_type;
-
-        #endregion
 
         /// <summary>
         /// An event that concerns no drive; its drive name is empty.
@@ -42,8 +38,6 @@ namespace RendaNia.EventReporting
             m_type = type;
         }
 
-        #region Public properties
-
         public String Text
         {
             get { return m_text; }
@@ -58,7 +52,5 @@ namespace RendaNia.EventReporting
         {
             get { return m_type; }
         }
-
-        #endregion
     }
 }

@@ -9,19 +9,13 @@ namespace RendaNia.EventReporting
     /// </summary>
     public static class EventStorage
     {
-        #region Private members
-
         private static List<DCTEvent> m_events = new List<DCTEvent>();
         private static object m_lock = new object();
-
-        #endregion
 
         /// <summary>
         /// Raised by AddAndReport, on the caller's thread, after the event is stored.
         /// </summary>
         public static event Action<DCTEvent> EventReported;
-
-        #region Public methods
 
         public static void AddEvent(DCTEvent newEvent)
         {
@@ -42,10 +36,6 @@ namespace RendaNia.EventReporting
                 handler(newEvent);
         }
 
-        #endregion
-
-        #region Public properties
-
         /// <summary>
         /// A copy of the log, oldest event first, taken under the lock.
         /// </summary>
@@ -59,7 +49,5 @@ namespace RendaNia.EventReporting
                 }
             }
         }
-
-        #endregion
     }
 }

@@ -16,18 +16,12 @@ namespace RendaNia.VCX_VCG
     /// </summary>
     public static class PackageManager
     {
-        #region Private members
-
         private const String m_identificationFileName = "Identification.xml";
         private const String m_vbnExtension = ".vbn";
         private const String m_vdbExtension = ".vdb";
 
         private static String m_storeFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DCT", "Packages");
         private static object m_lock = new object();
-
-        #endregion
-
-        #region Public methods
 
         /// <summary>
         /// Writes the package to its folder, a new one for a package never saved. A package read
@@ -77,10 +71,6 @@ namespace RendaNia.VCX_VCG
                 return null;
             }
         }
-
-        #endregion
-
-        #region Private methods
 
         /// <summary>
         /// Every field the lookup sets must equal the stored one; the fields it leaves null are not
@@ -184,10 +174,6 @@ namespace RendaNia.VCX_VCG
             return package;
         }
 
-        #endregion
-
-        #region Public properties
-
         /// <summary>
         /// Folder of the store; by default DCT\Packages under the user's application data.
         /// </summary>
@@ -196,7 +182,5 @@ namespace RendaNia.VCX_VCG
             get { return m_storeFolder; }
             set { m_storeFolder = value; }
         }
-
-        #endregion
     }
 }

@@ -9,15 +9,9 @@ namespace RendaNia.VCX_VCG
     /// </summary>
     public class PackageWrapper
     {
-        #region Private members
-
         private VCG m_vcgFile;
         private bool m_packageChanged;
         private String m_location;
-
-        #endregion
-
-        #region Public properties
 
         public VCG VCGFile
         {
@@ -31,10 +25,6 @@ namespace RendaNia.VCX_VCG
             set { m_packageChanged = value; }
         }
 
-        #endregion
-
-        #region Internal properties
-
         /// <summary>
         /// Folder of the package in the store; null until the package is first saved.
         /// </summary>
@@ -43,7 +33,5 @@ namespace RendaNia.VCX_VCG
             get { return m_location; }
             set { m_location = value; }
         }
-
-        #endregion
     }
 }
