@@ -227,10 +227,11 @@ namespace DataLogger
                     }
 
                     // Range operators compare against two numeric bounds, so a BitMask in either
-                    // bound slot is rejected.
+                    // bound slot, or a FaultID in place of the second bound, is rejected.
                     if (Config.Operator == OperatorType.GreaterThanOneOrLessThanTwo || Config.Operator == OperatorType.LessThanOneAndGreaterThanTwo)
                     {
-                        if (this.m_triggers[1].ActualCategory == SignalCategoryType.BitMask || this.m_triggers[2].ActualCategory == SignalCategoryType.BitMask)
+                        if (this.m_triggers[1].ActualCategory == SignalCategoryType.BitMask || this.m_triggers[2].ActualCategory == SignalCategoryType.BitMask ||
+                            this.m_triggers[2].ActualCategory == SignalCategoryType.FaultID)
                         {
                             return new DLFacadeReturn(false, new ArgumentException("Invalid operator defined!"));
                         }

@@ -48,6 +48,7 @@ namespace DCT.Tests
         [InlineData(OperatorType.Equal, "Invalid second compare value.", "VariableName:Speed", "Constant:1", "MTR:1:2:3")]
         [InlineData(OperatorType.Equal, "Two bit masks defined", "VariableName:Speed", "BitMask:1", "BitMask:2")]
         [InlineData(OperatorType.GreaterThanOneOrLessThanTwo, "Invalid operator defined!", "VariableName:Speed", "Constant:1", "BitMask:2")]
+        [InlineData(OperatorType.GreaterThanOneOrLessThanTwo, "Invalid operator defined!", "VariableName:Speed", "Constant:1", "FaultID:2")]
         [InlineData(OperatorType.Equal, "Invalid 4th trigger condition category. Only fault allowed.", "VariableName:Speed", "BitMask:1", "Constant:2", "Constant:3")]
         public void InvalidTriggerRuleIsRefusedWithItsMessage(OperatorType op, string message, params string[] triggers)
         {
