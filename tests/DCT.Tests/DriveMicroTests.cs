@@ -125,6 +125,7 @@ namespace DCT.Tests
                     drive.GetFaultCodeText(), drive.GetAlarm(), drive.GetControlPlace(), drive.GetStatusWord() });
 
             drive.ClearActiveFaultsFromDrive();
+            Assert.True(drive.DriveCommunication.ClearActiveFaults(DriveModel.Micro));
             Assert.True(drive.GetMotorStatus());
             string activeFault = null;
             Assert.True(drive.DriveCommunication.ReadActiveFault(ref activeFault));

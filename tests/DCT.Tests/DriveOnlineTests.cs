@@ -321,9 +321,25 @@ namespace DCT.Tests
             Assert.Equal(new[] { "1 Overcurrent 0", "16 Motor overtemperature 0" }, faults(Drive.FaultType.History));
             drive.ClearActiveFaultsFromDrive();
             Assert.Empty(faults(Drive.FaultType.Active));
+            Assert.True(drive.DriveCommunication.ClearActiveFaults(DriveModel.Mondeo));
             Assert.Equal(3, faults(Drive.FaultType.All).Length);
             drive.ClearFaultHistoryFromDrive();
             Assert.Empty(faults(Drive.FaultType.History));
+        }
+
+        [Fact]
+        public void ATableMissingFromTheColumnIndexLendsNoLayoutToTablesWithoutTitle()
+        {
+            string device = Path.Combine(m_folder, "Devices", "Mondeo.xml");
+            File.WriteAllText(device, File.ReadAllText(device)
+                .Replace("<Column Name=\"titlePtr\" Type=\"6\" />", "<Column Name=\"titlePtr\" Type=\"9\" Size=\"8\" />")
+                .Replace("<Row Table_MODULE=\"339\" Table_TABLE=\"1501\" titlePtr=\"1\" />", "<Row Table_MODULE=\"339\" Table_TABLE=\"1501\" titlePtr=\"1\" /><Row Table_MODULE=\"6\" Table_TABLE=\"301\" titlePtr=\"\" />"));
+            Drive drive = Connect();
+            bool whole = true;
+
+            drive.UploadFaultsFromDrive(Drive.FaultType.Active, ref whole);
+
+            Assert.Equal(new[] { "9 Undervoltage 1" }, drive.FaultGroup.Children.OfType<Item>().Select(i => Text(i, "MenuCode") + " " + Text(i, "Text") + " " + Text(i, "MenuActive")));
         }
 
         [Fact]

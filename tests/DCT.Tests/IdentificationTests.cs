@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using DCTDomain;
 using DeviceScan;
 using Xunit;
@@ -33,6 +35,22 @@ namespace DCT.Tests
             Assert.Null(TargetInfo.GetModuleListRAMAddress("M100", 1));
             Assert.Same(pairs, FixedIDIndexPairDictionary.GetPairs(new TargetInfo(20, "Custom", "", "", "M020", 7)));
             Assert.Null(FixedIDIndexPairDictionary.GetPairs(new TargetInfo(10, "Micro", "", "", "M010", 1)));
+        }
+
+        [Fact]
+        public void RecordsCompareEachOtherFromTwoThreadsAtOnce()
+        {
+            MondeoIdentification first = Mondeo("2.0", "100");
+            MondeoIdentification second = Mondeo("2.0", "101");
+            Barrier start = new Barrier(2);
+            Func<MondeoIdentification, MondeoIdentification, Task> compare = (a, b) => Task.Factory.StartNew(() =>
+            {
+                start.SignalAndWait();
+                for (int i = 0; i < 1000000; i++)
+                    Assert.True(a.Compare(b));
+            }, TaskCreationOptions.LongRunning);
+
+            Assert.True(Task.WaitAll(new[] { compare(first, second), compare(second, first) }, 20000));
         }
 
         [Fact]

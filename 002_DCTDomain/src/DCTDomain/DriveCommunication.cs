@@ -27,8 +27,8 @@ namespace DCTDomain
             m_drive = parentDrive;
             m_userID = userID;
 
-            // The tool-interface watchdog ticks every 10 ms from construction on. Each tick adds
-            // 10 to m_TItimerCount.
+            // The tool-interface watchdog ticks every 10 ms from construction until Close. Each
+            // tick adds 10 to m_TItimerCount.
             m_TItimerCallback = new TimerCallback(TITimerEvent);
             m_TItimer = new Timer(m_TItimerCallback);
             m_TItimer.Change(0, 10);
@@ -276,6 +276,7 @@ namespace DCTDomain
             // Stops any loading still running and silences event reporting before the packages are
             // saved.
             m_abortLoading = true;
+            m_TItimer.Dispose();
 
             // The save runs on a new foreground thread, so the process keeps running until it
             // finishes.
@@ -318,9 +319,8 @@ namespace DCTDomain
         {
             // After 4900 ms, which is 490 ticks, without a call to OpenToolInterface, the
             // interface is considered closed and the next request reopens it.
-            m_TItimerCount += 10;
-
-            if (m_TItimerCount >= m_TITimeout)
+            // Added atomically, so a reset by a request at the same moment is not overwritten.
+            if (Interlocked.Add(ref m_TItimerCount, 10) >= m_TITimeout)
                 m_TIOnline = false;
         }
         private byte[] GetFile(string filePath)
@@ -508,9 +508,8 @@ namespace DCTDomain
                                             if (Convert.ToInt32(row["OptVar"]) != 0)
                                             {
                                                 // A non-zero OptVar links to module 0, table 80. The
-                                                // stored-info flag passed here is the caller's, not
-                                                // the one forced off for 111/110.
-                                                UploadAttributeFromDrive(childGroup, Convert.ToInt32(0), 80, Convert.ToInt32(row["OptVar"]), "OptVar", UseStoredInfo, sessionID);
+                                                // stored-info flag is the one forced off for 111/110.
+                                                UploadAttributeFromDrive(childGroup, Convert.ToInt32(0), 80, Convert.ToInt32(row["OptVar"]), "OptVar", usedStoredInfo, sessionID);
                                             }
                                         }
                                         // Child groups are collected and added after all items, so
@@ -1726,17 +1725,18 @@ namespace DCTDomain
         #region ClearActiveFaults
         public bool ClearActiveFaults(DriveModel model)
         {
+            bool reset = false;
             try
             {
                 switch (model)
                 {
                     case DriveModel.Twenty:
                     case DriveModel.Micro:
-                        ResetActiveFaults();
+                        reset = ResetActiveFaults();
                         break;
                     case DriveModel.Mondeo:
                         {
-                            InitializePCControlAndResetActiveFaults();
+                            reset = InitializePCControlAndResetActiveFaults();
                         }
                         break;
                     default:
@@ -1750,11 +1750,11 @@ namespace DCTDomain
                     RendaNia.EventReporting.DCTEvent.EventType.MAJOR_FAULT));
             }
 
-            return false;
+            return reset;
         }
         #endregion ClearActiveFaults
 
-        private void InitializePCControlAndResetActiveFaults()
+        private bool InitializePCControlAndResetActiveFaults()
         {
             UInt32 controlWord = 0;
             byte valueCount = 1;  // different count when multiple drive model of same type is to be supported.
@@ -1808,7 +1808,9 @@ namespace DCTDomain
             if (WriteProcessData(1, valueCount, dataToWrite) == false)
             {
                 AddEvent(new RendaNia.EventReporting.DCTEvent(RendaNia.EventDefinitionManager.GetDefinitionText("COMM11"), m_drive.DriveName, RendaNia.EventReporting.DCTEvent.EventType.MAJOR_FAULT));
+                return false;
             }
+            return true;
         }
 
         private void ClosePCControl()

@@ -80,13 +80,14 @@ namespace DCTDomain
                 WriteFile(ref sb, m_rootDriveInfoGroup, 0);
             }
 
-            // The writer is not in a using block, so an exception during Write leaves the file
-            // handle open.
-            TextWriter tw = new StreamWriter(filePath, false, Encoding.UTF8);
-            tw.Write(sb.ToString());
+            // The using block closes the file even when Write or Flush throws.
+            using (TextWriter tw = new StreamWriter(filePath, false, Encoding.UTF8))
+            {
+                tw.Write(sb.ToString());
 
-            tw.Flush();
-            tw.Close();
+                tw.Flush();
+                tw.Close();
+            }
         }
 
         /// <summary>

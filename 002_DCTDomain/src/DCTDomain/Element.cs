@@ -349,7 +349,7 @@ namespace DCTDomain
 							if ((((ItemAttribute)element).Name.Equals("Attributes")) || ((ItemAttribute)element).Name.Equals("MenuAttributes"))
 							{
 								value = 0;
-								if (int.TryParse(((ItemAttribute)element).Value.ToString(), out value))
+								if ((((ItemAttribute)element).Value != null) && int.TryParse(((ItemAttribute)element).Value.ToString(), out value))
 								{
 									if ((value & (int)AttributeFlags.Hidden) != 0)
 										return false;

@@ -19,6 +19,12 @@ namespace DCTDomain
         public Dictionary<string, IdentificationValue> Infos = new Dictionary<string, IdentificationValue>();
 
         /// <summary>
+        /// Taken before the two records' locks, so that comparisons in both directions cannot
+        /// deadlock.
+        /// </summary>
+        private static readonly object m_compareLock = new object();
+
+        /// <summary>
         /// Never returns null: a missing key yields an empty, non-comparable value, so callers can
         /// read Value without checking.
         /// </summary>
@@ -56,8 +62,9 @@ namespace DCTDomain
         /// </summary>
         public bool Compare(DriveIdentification info)
         {
-            // Locks are taken this record first, then the other; two threads comparing A with B
-            // and B with A at once can deadlock.
+            // Locks are taken this record first, then the other, under one shared lock, so two
+            // threads comparing A with B and B with A at once do not deadlock.
+            lock (m_compareLock)
             lock (Infos)
             {
                 lock (info.Infos)

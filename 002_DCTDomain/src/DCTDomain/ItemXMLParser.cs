@@ -170,13 +170,14 @@ namespace DCTDomain
         {
             try
             {
-                // The writer is not in a using block, so if Save throws, the file handle stays
-                // open until the writer is finalized. Any failure reaches the caller as a plain
-                // Exception carrying only the original message.
-                XmlTextWriter xmlWriter = new XmlTextWriter(filePath, Encoding.UTF8);
-                xmlWriter.Formatting = Formatting.Indented;
-                m_document.Save(xmlWriter);
-                xmlWriter.Close();
+                // The writer is closed even when Save throws. Any failure reaches the caller as a
+                // plain Exception carrying only the original message.
+                using (XmlTextWriter xmlWriter = new XmlTextWriter(filePath, Encoding.UTF8))
+                {
+                    xmlWriter.Formatting = Formatting.Indented;
+                    m_document.Save(xmlWriter);
+                    xmlWriter.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -220,21 +221,24 @@ namespace DCTDomain
                 styleSheetPath += Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
                 styleSheetPath += styleSheetName;
                 m_XSLTransform.Load(styleSheetPath);
-                // The StreamWriter is closed explicitly so that the buffered data is written to the file.
-                TextWriter writer = new StreamWriter(filePath);
+                // The StreamWriter is closed explicitly so that the buffered data is written to the
+                // file, and by the using block when the transform throws.
+                using (TextWriter writer = new StreamWriter(filePath))
+                {
 
-                // Create a MemoryStream and Save the Xml data
-                MemoryStream mStream = new MemoryStream();
-                m_document.Save(mStream);
-                // The stream must be rewound after Save, or the reader would start at its end and
-                // see no document.
-                mStream.Position = 0;
+                    // Create a MemoryStream and Save the Xml data
+                    MemoryStream mStream = new MemoryStream();
+                    m_document.Save(mStream);
+                    // The stream must be rewound after Save, or the reader would start at its end and
+                    // see no document.
+                    mStream.Position = 0;
 
-                XmlTextReader xmlReader = new XmlTextReader(mStream);
-                // The transform reads a serialized copy of the document rather than the live tree,
-                // and takes no argument list.
-                m_XSLTransform.Transform(xmlReader, null, writer);
-                writer.Close();
+                    XmlTextReader xmlReader = new XmlTextReader(mStream);
+                    // The transform reads a serialized copy of the document rather than the live tree,
+                    // and takes no argument list.
+                    m_XSLTransform.Transform(xmlReader, null, writer);
+                    writer.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -756,10 +760,16 @@ namespace DCTDomain
                 {
                     valueString = attribute.Value.ToString();
                     double valueOut = 0;
+                    decimal integerOut = 0;
                     // A value that parses as a double is rewritten through double.ToString, using
                     // the current culture for both steps. For example "1.50" is stored as "1.5".
+                    // Integers go through decimal instead, so 64-bit values keep every digit.
                     // Text that does not parse as a number is stored unchanged.
-                    if (double.TryParse(valueString, out valueOut))
+                    if (decimal.TryParse(valueString, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.CurrentCulture, out integerOut))
+                    {
+                        valueString = integerOut.ToString();
+                    }
+                    else if (double.TryParse(valueString, out valueOut))
                     {
                         valueString = valueOut.ToString();
                     }
@@ -931,7 +941,7 @@ namespace DCTDomain
                         + "/" + m_itemAttributeName + "[@" + m_moduleName + "='" + parent.Module.ToString()
                         + "' and @" + m_tableName + "='" + parent.Table.ToString() 
                         + "' and @" + m_rowName + "='" + parent.Row.ToString()
-                        + "' and " + m_nameName + "='" + parent.Name + "']";
+                        + "' and " + m_nameName + "=" + (parent.Name.Contains("'") ? "\"" + parent.Name + "\"" : "'" + parent.Name + "'") + "]";
             XmlNode parentNode = m_document.SelectSingleNode(xPath);
 
             XmlElement newNode = m_document.CreateElement(m_attributeValueName);

@@ -38,7 +38,7 @@ namespace DCTDomain
         {
             List<ushort> mod = new List<ushort>();
             List<UInt32> tab = new List<uint>();
-            ushort rows=0;
+            int rows=0;
             ushort columns = 0;
             List<DataTable> tables = new List<DataTable>();
 

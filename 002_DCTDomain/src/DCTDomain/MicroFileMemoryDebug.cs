@@ -24,15 +24,17 @@ namespace DCTDomain
         {
             try
             {
-                System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open);
-                byte[] fileData = new byte[fs.Length];
-                for (int n = 0; n < fs.Length; n++)
+                using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
-                    fileData[n] = (byte)fs.ReadByte();
-                }
-                fs.Close();
+                    byte[] fileData = new byte[fs.Length];
+                    for (int n = 0; n < fs.Length; n++)
+                    {
+                        fileData[n] = (byte)fs.ReadByte();
+                    }
+                    fs.Close();
 
-                return fileData;
+                    return fileData;
+                }
             }
             catch (Exception ex)
             {
@@ -45,9 +47,8 @@ namespace DCTDomain
             try
             {
                 byte[] buffer = getFileData(m_filePath);
-                // The check is uint arithmetic, so address plus length can wrap past the maximum
-                // and pass.
-                if (address + length > buffer.Length)
+                // The check is done in 64 bits, so address plus length cannot wrap past the maximum.
+                if ((ulong)address + length > (ulong)buffer.Length)
                 {
                     throw new Exception("Index out of memory range.");
                 }
@@ -90,12 +91,14 @@ namespace DCTDomain
                     buffer[address + i] = data[i];
                 }
 
-                FileStream fs = new FileStream(m_filePath, FileMode.Create);
-                fs.Write(buffer, 0, buffer.Length);
-                // Clears the local copy after writing; the file already holds the data.
-                Array.Clear(buffer, 0, buffer.Length);
+                using (FileStream fs = new FileStream(m_filePath, FileMode.Create))
+                {
+                    fs.Write(buffer, 0, buffer.Length);
+                    // Clears the local copy after writing; the file already holds the data.
+                    Array.Clear(buffer, 0, buffer.Length);
 
-                fs.Close();
+                    fs.Close();
+                }
             }
             catch (Exception ex)
             {

@@ -120,14 +120,14 @@ namespace DCTDomain
                 MTColTable.Add((moduleID << 16) + tableID, columnInfo);
             }
             
-            columnIndx = "";
+            columnIndx = null;
             try
             {
 
 
                 // Every table that shares this table's titlePtr in the index table also gets the
                 // same column layout, so later lookups skip the drive. If no row matches,
-                // columnIndx stays "" and only rows with an empty titlePtr are shared.
+                // columnIndx stays null and the layout is not shared.
                 if (m_ColumnIndexTable != null)
                 {
                     foreach (DataRow hashT in m_ColumnIndexTable.Rows)
@@ -238,8 +238,7 @@ namespace DCTDomain
                 DataRow newRow;
                 while (m_extMsgIntf.GetCellAsString(m_userID, moduleID, tableID, 0, Convert.ToString(columnIndex), ref columnName) && columnName != "")
                 {
-                    // When the type read fails, columnIndex is not advanced, so the loop asks for
-                    // the same column again.
+                    // When the type read fails, reading stops at this column.
                     if (m_extMsgIntf.GetCellAsString(m_userID, moduleID, tableID, 0, Convert.ToString(columnIndex + 1000), ref columnType))
                     {
                         // An empty type is treated as type 0.
@@ -257,6 +256,10 @@ namespace DCTDomain
                         columnName = string.Empty;
                         columnType = "0";
                         columnSize = 0;
+                    }
+                    else
+                    {
+                        break;
                     }
                 }
 
