@@ -15,10 +15,12 @@ namespace RendaNia
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(m_baseKey);
-                // Any failure, such as a missing key making rk null, reads as "not registered".
-                if (rk.GetValue(softwareName) != null) // we are checked
-                    return true;
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(m_baseKey))
+                {
+                    // Any failure, such as a missing key making rk null, reads as "not registered".
+                    if (rk.GetValue(softwareName) != null) // we are checked
+                        return true;
+                }
             }
             catch
             {}
@@ -29,14 +31,16 @@ namespace RendaNia
         {
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(m_baseKey, true);
-                // The path is quoted so paths containing spaces survive; parameters are appended
-                // unquoted, separated by spaces.
-                String command = "\"" + softwarePath + "\"";
-                foreach (String startupParameter in startupParameters)
-                    command += " " + startupParameter;
-                rk.SetValue(softwareName, command);
-                return true;
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(m_baseKey, true))
+                {
+                    // The path is quoted so paths containing spaces survive; parameters are appended
+                    // unquoted, separated by spaces.
+                    String command = "\"" + softwarePath + "\"";
+                    foreach (String startupParameter in startupParameters)
+                        command += " " + startupParameter;
+                    rk.SetValue(softwareName, command);
+                    return true;
+                }
             }
             catch
             { }
@@ -52,9 +56,11 @@ namespace RendaNia
             {
                 if (IsRegistryChecked(softwareName))
                 {
-                    RegistryKey rk = Registry.CurrentUser.OpenSubKey(m_baseKey, true);
-                    rk.DeleteValue(softwareName);
-                    return true;
+                    using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(m_baseKey, true))
+                    {
+                        rk.DeleteValue(softwareName);
+                        return true;
+                    }
                 }
             }
             catch

@@ -68,9 +68,13 @@ namespace DCT.Tests
             Assert.DoesNotContain(oldest, SessionLogger.SessionFiles.Select(f => f.Name));
             string newest = SessionLogger.SessionFiles.Select(f => f.Name).Except(twoSessions).Single();
 
+            // A zip without session info takes no session's place.
+            File.WriteAllText(Path.Combine(appData, "Sessions", "broken.zip"), "not a zip");
             SessionLogger.MaxSessionAmount = 1;
             SessionLogger.StartNewSession(appData);
             Assert.Equal(newest, SessionLogger.SessionFiles.Single().Name);
+            SessionLogger.SaveCurrentSession();
+            Assert.Single(SessionLogger.SessionFiles);
         }
 
         [Fact]

@@ -42,9 +42,11 @@ namespace RendaNia.SessionLogger
             try
             {
                 XmlSerializer ser = new XmlSerializer(typeof(List<UserSessionInfo>));
-                TextReader tr = new StreamReader(m_infosFilepath);
-                Infos = (List<UserSessionInfo>)ser.Deserialize(tr);
-                tr.Close();
+                using (TextReader tr = new StreamReader(m_infosFilepath))
+                {
+                    Infos = (List<UserSessionInfo>)ser.Deserialize(tr);
+                    tr.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -99,9 +101,11 @@ namespace RendaNia.SessionLogger
                 try
                 {
                     XmlSerializer ser = new XmlSerializer(typeof(List<UserSessionInfo>));
-                    TextWriter tw = new StreamWriter(m_infosFilepath);
-                    ser.Serialize(tw, Infos);
-                    tw.Close();
+                    using (TextWriter tw = new StreamWriter(m_infosFilepath))
+                    {
+                        ser.Serialize(tw, Infos);
+                        tw.Close();
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -31,10 +31,14 @@ namespace RendaNia.SessionLogger
                 m_currentUserSession = new UserSession(sessionFilesLocation);
             // Built after counting so the cache can be checked against the zip count.
             m_USIM = new UserSessionInfoManager(sessionFilesLocation, m_currentUserSessionAmount);
-            DeleteRedundantUserSessions();
-            // Fewer infos than zips means some zips lack a readable info file; those are deleted.
+            // Fewer infos than zips means some zips lack a readable info file; those are deleted
+            // and the zips counted again before the limit is applied.
             if (m_USIM.Infos.Count != m_currentUserSessionAmount)
+            {
                 InvalidZipCleanUp(sessionFilesLocation); // Clean up in case invalid zips exist.
+                GetCurrentUserSessions();
+            }
+            DeleteRedundantUserSessions();
         }
 
         private void InvalidZipCleanUp(String sessionFileLocation)
