@@ -107,14 +107,15 @@ namespace Monitor {
 
     private void timer_Tick(Object sender, EventArgs e) {
       if (limitsChanged) {
+        MeasureStrings();
         InvalidateVisual();
         limitsChanged = false;
       }
     }
 
     /// <summary>
-    /// Measures the widest expected label to decide how many labels fit. In number mode only the
-    /// width of Max is measured, so it does not change when Max changes.
+    /// Measures the widest expected label to decide how many labels fit. In number mode the longer
+    /// of Min and Max is measured, again whenever the limits change.
     /// </summary>
     private void MeasureStrings() {
       FormattedText labelText = null;
@@ -122,7 +123,7 @@ namespace Monitor {
         labelText = new FormattedText("HH:mm:ss.fff", System.Globalization.CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight, new Typeface("Courier"), 12, Brushes.Black);
       } else {
-        labelText = new FormattedText(Max.ToString("0.00"), System.Globalization.CultureInfo.CurrentCulture,
+        labelText = new FormattedText((Min.ToString("0.00").Length > Max.ToString("0.00").Length ? Min : Max).ToString("0.00"), System.Globalization.CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight, new Typeface("Courier"), 12, Brushes.Black);
       }
       stringSize = new Size(labelText.Width, labelText.Height);

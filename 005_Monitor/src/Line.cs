@@ -28,6 +28,7 @@ namespace Monitor {
     public VerticalAxis Axis {
       get { return axis; }
       set {
+        if (axis != null) axis.AxisValuesChanged -= axis_AxisValuesChanged;
         axis = value; axis.BackgroundColor = Color;
         axis.AxisValuesChanged += new AxisValuesChangedHandler(axis_AxisValuesChanged);
       }
@@ -70,26 +71,29 @@ namespace Monitor {
     public void AppendMultiplePoints(IList<Point> points) {
       // Holding the lock for the whole batch keeps the renderer from draining a half-appended set.
       System.Threading.Monitor.Enter(samplebuffer);
-       foreach (Point p in points) {
-        count++;
-        samplebuffer.Add(p);
-        if (Autoscale) {
-          double diff = Axis.Max - Axis.Min;
-          // Autoscale grows the axis 5% of its current span past the new extreme. For 0..100 and
-          // y=120, Max becomes 125. It never shrinks.
-          if (p.Y > Axis.Max) Axis.Max = p.Y + diff * 0.05;
-          if (p.Y < Axis.Min) Axis.Min = p.Y - diff * 0.05;
+      try {
+        foreach (Point p in points) {
+          count++;
+          samplebuffer.Add(p);
+          if (Autoscale) {
+            double diff = Axis.Max - Axis.Min;
+            // Autoscale grows the axis 5% of its current span past the new extreme. For 0..100 and
+            // y=120, Max becomes 125. It never shrinks.
+            if (p.Y > Axis.Max) Axis.Max = p.Y + diff * 0.05;
+            if (p.Y < Axis.Min) Axis.Min = p.Y - diff * 0.05;
+          }
+          if (!smallestValue.HasValue || p.Y < smallestValue.Value)
+            smallestValue = p.Y;
+          if (!largestValue.HasValue || p.Y > largestValue.Value)
+            largestValue = p.Y;
+          if (Double.IsNaN(LargestX) || LargestX < p.X)
+            LargestX = p.X;
+          if (Double.IsNaN(SmallestX) || SmallestX > p.X)
+            SmallestX = p.X;
         }
-        if (!smallestValue.HasValue || p.Y < smallestValue.Value)
-          smallestValue = p.Y;
-        if (!largestValue.HasValue || p.Y > largestValue.Value)
-          largestValue = p.Y;
-        if (Double.IsNaN(LargestX) || LargestX < p.X)
-          LargestX = p.X;
-        if (Double.IsNaN(SmallestX) || SmallestX > p.X)
-          SmallestX = p.X;
+      } finally {
+        System.Threading.Monitor.Exit(samplebuffer);
       }
-      System.Threading.Monitor.Exit(samplebuffer);
       if (ScrollbarUpdate != null) ScrollbarUpdate();
     }
 

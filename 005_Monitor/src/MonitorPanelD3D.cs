@@ -83,6 +83,9 @@ namespace Monitor {
       dataTimer.Tick += new EventHandler(dataTimer_Tick);
       dataTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)75);
       dataTimer.Start();
+      // Runs only while the panel is shown, so a removed panel is not kept alive.
+      Loaded += delegate(Object s, RoutedEventArgs e) { System.Windows.Media.CompositionTarget.Rendering -= CompositionTarget_Rendering; System.Windows.Media.CompositionTarget.Rendering += CompositionTarget_Rendering; dataTimer.Start(); };
+      Unloaded += delegate(Object s, RoutedEventArgs e) { System.Windows.Media.CompositionTarget.Rendering -= CompositionTarget_Rendering; dataTimer.Stop(); };
     }
 
     private void MonitorPanelD3D_SizeChanged(object sender, SizeChangedEventArgs e) {
@@ -125,6 +128,7 @@ namespace Monitor {
     }
 
     private void CompositionTarget_Rendering(object sender, EventArgs e) {
+      if (dxRenderer == null) return;
       RenderingEventArgs renderArgs = (RenderingEventArgs)e;
 
       //Render at most once every 75ms.
