@@ -123,7 +123,9 @@ namespace Monitor {
         labelText = new FormattedText("HH:mm:ss.fff", System.Globalization.CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight, new Typeface("Courier"), 12, Brushes.Black);
       } else {
-        labelText = new FormattedText((Min.ToString("0.00").Length > Max.ToString("0.00").Length ? Min : Max).ToString("0.00"), System.Globalization.CultureInfo.CurrentCulture,
+        string minText = Min.ToString("0.00");
+        string maxText = Max.ToString("0.00");
+        labelText = new FormattedText(minText.Length > maxText.Length ? minText : maxText, System.Globalization.CultureInfo.CurrentCulture,
                 FlowDirection.LeftToRight, new Typeface("Courier"), 12, Brushes.Black);
       }
       stringSize = new Size(labelText.Width, labelText.Height);

@@ -306,25 +306,29 @@ namespace DCT.Tests
             Assert.False(drive.WriteProcessData(3, 1, new byte[4]));
         }
 
+        /// <summary>
+        /// Uploads the faults of one kind and lists them as "code text active".
+        /// </summary>
+        private static string[] Faults(Drive drive, Drive.FaultType type)
+        {
+            bool whole = true;
+            drive.UploadFaultsFromDrive(type, ref whole);
+            return drive.FaultGroup.Children.OfType<Item>().Select(i => Text(i, "MenuCode") + " " + Text(i, "Text") + " " + Text(i, "MenuActive")).ToArray();
+        }
+
         [Fact]
         public void UploadsAndClearsFaults()
         {
             Drive drive = Connect();
-            Func<Drive.FaultType, string[]> faults = type =>
-            {
-                bool whole = true;
-                drive.UploadFaultsFromDrive(type, ref whole);
-                return drive.FaultGroup.Children.OfType<Item>().Select(i => Text(i, "MenuCode") + " " + Text(i, "Text") + " " + Text(i, "MenuActive")).ToArray();
-            };
 
-            Assert.Equal(new[] { "9 Undervoltage 1" }, faults(Drive.FaultType.Active));
-            Assert.Equal(new[] { "1 Overcurrent 0", "16 Motor overtemperature 0" }, faults(Drive.FaultType.History));
+            Assert.Equal(new[] { "9 Undervoltage 1" }, Faults(drive, Drive.FaultType.Active));
+            Assert.Equal(new[] { "1 Overcurrent 0", "16 Motor overtemperature 0" }, Faults(drive, Drive.FaultType.History));
             drive.ClearActiveFaultsFromDrive();
-            Assert.Empty(faults(Drive.FaultType.Active));
+            Assert.Empty(Faults(drive, Drive.FaultType.Active));
             Assert.True(drive.DriveCommunication.ClearActiveFaults(DriveModel.Mondeo));
-            Assert.Equal(3, faults(Drive.FaultType.All).Length);
+            Assert.Equal(3, Faults(drive, Drive.FaultType.All).Length);
             drive.ClearFaultHistoryFromDrive();
-            Assert.Empty(faults(Drive.FaultType.History));
+            Assert.Empty(Faults(drive, Drive.FaultType.History));
         }
 
         [Fact]
@@ -335,11 +339,8 @@ namespace DCT.Tests
                 .Replace("<Column Name=\"titlePtr\" Type=\"6\" />", "<Column Name=\"titlePtr\" Type=\"9\" Size=\"8\" />")
                 .Replace("<Row Table_MODULE=\"339\" Table_TABLE=\"1501\" titlePtr=\"1\" />", "<Row Table_MODULE=\"339\" Table_TABLE=\"1501\" titlePtr=\"1\" /><Row Table_MODULE=\"6\" Table_TABLE=\"301\" titlePtr=\"\" />"));
             Drive drive = Connect();
-            bool whole = true;
 
-            drive.UploadFaultsFromDrive(Drive.FaultType.Active, ref whole);
-
-            Assert.Equal(new[] { "9 Undervoltage 1" }, drive.FaultGroup.Children.OfType<Item>().Select(i => Text(i, "MenuCode") + " " + Text(i, "Text") + " " + Text(i, "MenuActive")));
+            Assert.Equal(new[] { "9 Undervoltage 1" }, Faults(drive, Drive.FaultType.Active));
         }
 
         [Fact]
