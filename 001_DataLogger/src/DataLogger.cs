@@ -74,9 +74,9 @@ namespace DataLogger
                 {
                     actual = (double)m_actual;
                 }
-                // IEC type 10 holds values scaled by 10000, so they are divided back here, and
-                // this applies to cached values too.
-                if (IECType == 10)
+                // REAL4 values are scaled by 10000, so they are divided back here, and this
+                // applies to cached values too.
+                if (IECType == (int)IECDataTypes.REAL4)
                 {
                     actual /= 10000;
                 }
