@@ -126,12 +126,12 @@ namespace FileHandler
     {
         #region Public methods
 
-        public VCXFile(string pathInVCX, string path,
+        public VCXFile(string pathInVCX, string pathOnDrive,
             string attrib, string key, string preHook, string postHook,
             string action, Stream content, int contentLength)
         {
             m_pathInVCX = pathInVCX;
-            m_path = path;
+            m_pathOnDrive = pathOnDrive;
             m_attrib = attrib;
             m_key = key;
             m_preHook = preHook;
@@ -156,7 +156,7 @@ namespace FileHandler
 
         public string PathOnDrive
         {
-            get { return m_path; }
+            get { return m_pathOnDrive; }
         }
 
         public string Attrib
@@ -214,7 +214,7 @@ namespace FileHandler
 
         #region Private members
 
-        private string m_path = string.Empty;
+        private string m_pathOnDrive = string.Empty;
         private string m_attrib = string.Empty;
         private string m_key = string.Empty;
         private string m_preHook = string.Empty;
