@@ -26,7 +26,7 @@ namespace RendaNia.SessionLogger
             // Name pattern "Session <date> <time> <guid>" has four space-separated parts;
             // UserSessionManager.CleanUp relies on that count and on parts 1 and 2 being the
             // timestamp.
-            m_filename = "Session " + dateTime.ToString(m_userSessionDateTimeFormat) + " " + Guid.NewGuid().ToString();
+            m_filename = m_userSessionFileName + " " + dateTime.ToString(m_userSessionDateTimeFormat) + " " + Guid.NewGuid().ToString();
             m_filepath = Path.Combine(sessionFilesLocation, m_filename + "." + FileExtension);
             m_folderpath = Path.Combine(sessionFilesLocation, m_filename);
             // Deleting first guarantees an empty folder even on a name clash.
