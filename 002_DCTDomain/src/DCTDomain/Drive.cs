@@ -323,8 +323,8 @@ namespace DCTDomain
             {
                 // The drive name must not be empty here, because the last character is indexed
                 // directly.
-                char a = this.DriveName[this.DriveName.Length - 1];
-                if (!a.Equals(asterisk))
+                char lastChar = this.DriveName[this.DriveName.Length - 1];
+                if (!lastChar.Equals(asterisk))
                     this.DriveName = this.DriveName + asterisk; // update to * otherwise
             }
             else // if the information hasn't changed
@@ -401,9 +401,9 @@ namespace DCTDomain
             // handles.
             Console.WriteLine("Checking drive info..");
             //(IMPORTANT: needs COMM handles AFTER connecting!)
-            IdentificationChecker drive = new IdentificationChecker(m_driveCommunication.HMICommunication);
+            IdentificationChecker checker = new IdentificationChecker(m_driveCommunication.HMICommunication);
             IdentificationStructure driveIdInfo = new IdentificationStructure();
-            if (drive.CheckIdentification(out driveIdInfo))
+            if (checker.CheckIdentification(out driveIdInfo))
             {
                 string deviceName = string.Empty;
                 string applicationVersion = string.Empty;
@@ -411,12 +411,12 @@ namespace DCTDomain
                 int driveIdentifier = 0;
 
                 // Get the drive info
-                if (drive.GetDriveInfo(DeviceList.SupportedDevices, drive.GetAsString(driveIdInfo.WelvoviaCode), driveIdInfo.DeviceType, out deviceName, out applicationVersion, out T201Stamp, out driveIdentifier))
+                if (checker.GetDriveInfo(DeviceList.SupportedDevices, checker.GetAsString(driveIdInfo.WelvoviaCode), driveIdInfo.DeviceType, out deviceName, out applicationVersion, out T201Stamp, out driveIdentifier))
                 {
 
                     DriveIdentification versionInfos = m_driveCommunication.GetDriveIdentificationInformation(driveIdentifier, driveIdInfo);
                     Console.WriteLine(versionInfos.ToString());
-                    return new TargetInfo(driveIdentifier, deviceName, T201Stamp, applicationVersion, drive.GetAsString(driveIdInfo.WelvoviaCode), driveIdInfo.DeviceType) { VersionInfos = versionInfos };
+                    return new TargetInfo(driveIdentifier, deviceName, T201Stamp, applicationVersion, checker.GetAsString(driveIdInfo.WelvoviaCode), driveIdInfo.DeviceType) { VersionInfos = versionInfos };
 
                 }
 
@@ -447,12 +447,12 @@ namespace DCTDomain
                 // system group and the second for the application group.
                 uint flashbase = 0x00000300;
                 uint flashbaseDC = 0x00006D00;
-                uint? ramAddress2 = null;
-                ushort dataCount2 = 0;
-                uint? ramAddress3 = null;
-                ushort dataCount3 = 0;
-                uint? ramAddress4 = null;
-                ushort dataCount4 = 0;
+                uint? appTableListAddress = null;
+                ushort appTableCount = 0;
+                uint? fieldBusTableListAddress = null;
+                ushort fieldBusTableCount = 0;
+                uint? systemTableListAddress = null;
+                ushort systemTableCount = 0;
                 m_ConvPairTables.ClearTables();
                 switch (this.CommunicationSettings.Model)
                 {
@@ -481,12 +481,12 @@ namespace DCTDomain
                             // Module list entries are mapped to groups as follows: entry 1 goes to
                             // the application group, entry 2 to the fieldbus group and entry 0 to
                             // the system group. The list must have at least three entries.
-                            ramAddress2 = moduleList.ModuleListEntries[1].Address;
-                            dataCount2 = moduleList.ModuleListEntries[1].TableCount;
-                            ramAddress3 = moduleList.ModuleListEntries[2].Address;
-                            dataCount3 = moduleList.ModuleListEntries[2].TableCount;
-                            ramAddress4 = moduleList.ModuleListEntries[0].Address;
-                            dataCount4 = moduleList.ModuleListEntries[0].TableCount;
+                            appTableListAddress = moduleList.ModuleListEntries[1].Address;
+                            appTableCount = moduleList.ModuleListEntries[1].TableCount;
+                            fieldBusTableListAddress = moduleList.ModuleListEntries[2].Address;
+                            fieldBusTableCount = moduleList.ModuleListEntries[2].TableCount;
+                            systemTableListAddress = moduleList.ModuleListEntries[0].Address;
+                            systemTableCount = moduleList.ModuleListEntries[0].TableCount;
                         }
 
                         ItemGroup rootGroup = new ItemGroup(this, 0, 0, 0);
@@ -498,8 +498,8 @@ namespace DCTDomain
                         ItemGroup systemGroup = new ItemGroup(this, 4, 0, 0);
                         // virtual root for system group
                         systemGroup.FlashHeaderBaseAddress = flashbase;
-                        systemGroup.TableListBaseAddress = ramAddress4;
-                        systemGroup.TableListTableCount = dataCount4; 
+                        systemGroup.TableListBaseAddress = systemTableListAddress;
+                        systemGroup.TableListTableCount = systemTableCount; 
                         systemGroup.NoIndex = true;
                         rootGroup.AddElement(systemGroup);
 
@@ -518,8 +518,8 @@ namespace DCTDomain
                         ItemGroup appsGroup = new ItemGroup(this, 70, 0, 0);
                         appsGroup.NoIndex = true;
                         appsGroup.FlashHeaderBaseAddress = flashbaseDC;
-                        appsGroup.TableListBaseAddress = ramAddress2;
-                        appsGroup.TableListTableCount = dataCount2;
+                        appsGroup.TableListBaseAddress = appTableListAddress;
+                        appsGroup.TableListTableCount = appTableCount;
                         rootGroup.AddElement(appsGroup);
 
                         ItemGroup monitorAppGroup = new ItemGroup(this, 70, 90, 0);
@@ -537,8 +537,8 @@ namespace DCTDomain
                         {
                             ItemGroup fieldBusGroup = new ItemGroup(this, 45, 0, 0);
                             fieldBusGroup.NoIndex = true;
-                            fieldBusGroup.TableListBaseAddress = ramAddress3;
-                            fieldBusGroup.TableListTableCount = dataCount3;
+                            fieldBusGroup.TableListBaseAddress = fieldBusTableListAddress;
+                            fieldBusGroup.TableListTableCount = fieldBusTableCount;
                             //----------------------------------------------
                             // Tries to load the fieldbus if data for it is
                             // found from ModuleList structure
@@ -1146,16 +1146,16 @@ namespace DCTDomain
                 return false;
             }
 
-            byte[] statusword = null;
+            byte[] statusBytes = null;
             UInt32 speedref = 0;
-            byte status = 0;
+            byte iecType = 0;
 
             switch (this.CommunicationSettings.Model)
             {
 
                 case DriveModel.Micro:
                 case DriveModel.Twenty:
-                    if (m_driveCommunication.ReadMCControlStatus(ref status, ref statusword))
+                    if (m_driveCommunication.ReadMCControlStatus(ref iecType, ref statusBytes))
                     {
                         speedref = 0;
 
@@ -1164,10 +1164,10 @@ namespace DCTDomain
                         // Only a 2-byte reply updates the status word, high byte first. Example:
                         // bytes 0x0C 0x04 give 0x0C04. With any other length, the bit checks below
                         // reuse the previous status word.
-                        if (statusword.Length == 2)
+                        if (statusBytes.Length == 2)
                         {
-                            m_statusword = (UInt32)statusword[0] << 8;
-                            m_statusword += (UInt32)statusword[1];
+                            m_statusword = (UInt32)statusBytes[0] << 8;
+                            m_statusword += (UInt32)statusBytes[1];
                         }
                         // Micro and Twenty status word bit layout: 4 means ready, 8 running, 32
                         // clockwise, 1024 fault and 2048 alarm. This layout differs from the
@@ -1247,14 +1247,14 @@ namespace DCTDomain
 
                 case DriveModel.Mondeo:
 
-                    if (this.ReadProcessData(1, 2, ref statusword))
+                    if (this.ReadProcessData(1, 2, ref statusBytes))
                     {
                         #region
 
                         // Only an 8-byte reply is decoded. With any other length, the status word
                         // keeps its value from the previous poll and the speed reference stays 0,
                         // yet the bit checks below still run and overwrite the cached flags.
-                        if (statusword.Length == 8)
+                        if (statusBytes.Length == 8)
                         {
                             #region
                             // The first four bytes are assembled big-endian into the status word.
@@ -1264,11 +1264,11 @@ namespace DCTDomain
                             {
                                 if (i == 3)
                                 {
-                                    m_statusword = (UInt32)statusword[i];
+                                    m_statusword = (UInt32)statusBytes[i];
                                 }
                                 else
                                 {
-                                    m_statusword += (UInt32)statusword[i] << (3 - i) * 8;
+                                    m_statusword += (UInt32)statusBytes[i] << (3 - i) * 8;
                                 }
                             }
 
@@ -1278,11 +1278,11 @@ namespace DCTDomain
                             {
                                 if (i == 3)
                                 {
-                                    speedref = (UInt32)statusword[i + 4];
+                                    speedref = (UInt32)statusBytes[i + 4];
                                 }
                                 else
                                 {
-                                    speedref += (UInt32)statusword[i + 4] << (3 - i) * 8;
+                                    speedref += (UInt32)statusBytes[i + 4] << (3 - i) * 8;
                                 }
                             }
                             #endregion
@@ -1341,13 +1341,13 @@ namespace DCTDomain
                         // place. Example: a status word of 0xC0030000 gives (0xC0030000 &
                         // 0xE0000000) >> 29 = 6, which maps to PC. Because bits 16 and 17 are both
                         // set in that word, PC control is also flagged.
-                        UInt32 apaw = (m_statusword & 0xE0000000) >> 29;
+                        UInt32 controlPlaceCode = (m_statusword & 0xE0000000) >> 29;
 
                         // The PC control flag is cleared on every poll, so it stays true only
                         // while the drive reports place 6 with both bits 16 and 17 set. Any other
                         // place value resets it.
                         m_PCcontrol = false;
-                        switch (apaw)
+                        switch (controlPlaceCode)
                         {
                             #region
                             case 4:
