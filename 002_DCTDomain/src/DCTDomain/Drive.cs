@@ -827,7 +827,7 @@ namespace DCTDomain
                 if (m_communication.CommunicationCreatedByScanView)
                 {
                     // reuse only over ethernet or for other drive models
-                    if (m_commSettings.Media == CommunicationSettings.CommunicationType.Ethernet || m_commSettings.Info.DriveModelType != 100)
+                    if (m_commSettings.Media == CommunicationSettings.CommunicationType.Ethernet || m_commSettings.Info.DriveModelType != (int)DriveModel.Mondeo)
                     {
                         // The flag is cleared so that a later call does not take over the same
                         // object a second time.

@@ -1759,10 +1759,10 @@ namespace DCTDomain
             UInt32 controlWord = 0;
             byte valueCount = 1;  // different count when multiple drive model of same type is to be supported.
 
-            // Bit 0 follows the running state and bit 1 the direction, each set when the drive
-            // reports 2. Bits 8 and 9 are both set while the PC holds control.
-            if (m_drive.GetMotorRunning() == 2) controlWord |= (1 << 0);
-            if (m_drive.GetMotorDirection() == 2) controlWord |= (1 << 1);
+            // Bit 0 is set while the drive runs and bit 1 while it turns counterclockwise. Bits 8
+            // and 9 are both set while the PC holds control.
+            if (m_drive.GetMotorRunning() == (int)Drive.DriveRunning.Running) controlWord |= (1 << 0);
+            if (m_drive.GetMotorDirection() == (int)Drive.Directions.CounterClockwise) controlWord |= (1 << 1);
             if (m_drive.GetPCControl()) controlWord |= (1 << 8) | (1 << 9);
 
             byte[] dataToWrite = new byte[valueCount * 4];
@@ -1788,7 +1788,7 @@ namespace DCTDomain
 
             // controlWord is not cleared here, so every bit set before the first write, including
             // the direction bit, is still present in the second word.
-            if (m_drive.GetMotorRunning() == 2) controlWord |= (1 << 0);
+            if (m_drive.GetMotorRunning() == (int)Drive.DriveRunning.Running) controlWord |= (1 << 0);
            
             if (m_drive.GetPCControl()) controlWord |= (1 << 8) | (1 << 9);
 
@@ -1818,7 +1818,7 @@ namespace DCTDomain
             UInt32 controlWord = 0;
             byte valueCount = 1;  // different count when multiple drive model of same type is to be supported.
 
-            if (m_drive.GetMotorRunning() == 2) controlWord |= (1 << 0);
+            if (m_drive.GetMotorRunning() == (int)Drive.DriveRunning.Running) controlWord |= (1 << 0);
 
             // Bits 8 and 9 are the PC-control bits. They must be clear in the written word so the
             // drive leaves PC control.
@@ -3020,7 +3020,7 @@ namespace DCTDomain
 
         public DriveIdentification GetDriveIdentificationInformation(int driveType, IdentificationStructure identfication)
         {
-            if (driveType == 100)
+            if (driveType == (int)DriveModel.Mondeo)
             {
                 #region Mondeo (WELVOVIA 100)
                 MondeoIdentification id = new MondeoIdentification();
