@@ -423,7 +423,7 @@ namespace DCTDomain
                 DataTable groupTable = m_dataTableInterface.GetDataTable(moduleID, tableID, usedStoredInfo, sessionID);
                 rootGroup.DataTable = groupTable;
 
-                string column = string.Empty;
+                string cellValue = string.Empty;
                 string module = string.Empty;
                 string table = string.Empty;
                 ItemGroup childGroup = null;
@@ -551,13 +551,13 @@ namespace DCTDomain
                         rootGroup.AddElement(group);
                     rootGroup.GroupLoadedFromDrive = true;
 
-                    foreach (Element element2 in rootGroup.Children)
+                    foreach (Element child in rootGroup.Children)
                     {
                         // Only visible child groups are loaded recursively. A failure anywhere in
                         // the subtree fails the whole load.
-                        if (downloadWholeTreeStructure && element2 is ItemGroup && element2.Visible)
+                        if (downloadWholeTreeStructure && child is ItemGroup && child.Visible)
                         {
-                            childGroup = (ItemGroup)element2;
+                            childGroup = (ItemGroup)child;
                             if (!UploadGroupFromDrive(ref childGroup, childGroup.Module, childGroup.Table, ref downloadWholeTreeStructure, usedStoredInfo, sessionID))
                             {
                                 return false; // failed
@@ -565,12 +565,12 @@ namespace DCTDomain
                         }
                     }
 
-                    foreach (Element element2 in rootGroup.Children)
+                    foreach (Element child in rootGroup.Children)
                     {
                         // Hidden groups are marked loaded so they are never fetched later.
-                        if ((element2 is ItemGroup) && (!element2.Visible))
+                        if ((child is ItemGroup) && (!child.Visible))
                         {
-                            ((ItemGroup)element2).GroupLoadedFromDrive = true;
+                            ((ItemGroup)child).GroupLoadedFromDrive = true;
                         }
                     }
                 }
@@ -582,24 +582,24 @@ namespace DCTDomain
                         childItem = null;
 
                         // go through all the menu cells in the row
-                        foreach (DataColumn column2 in groupTable.Columns)
+                        foreach (DataColumn dataColumn in groupTable.Columns)
                         {
                             // _MODULE and _TABLE columns are not cells of their own. They are read
                             // through the suffix of the column they qualify.
-                            if (!column2.ColumnName.ToString().Contains("_MODULE") && !column2.ColumnName.ToString().Contains("_TABLE"))
+                            if (!dataColumn.ColumnName.ToString().Contains("_MODULE") && !dataColumn.ColumnName.ToString().Contains("_TABLE"))
                             {
-                                column = row[column2].ToString();
+                                cellValue = row[dataColumn].ToString();
 
-                                if (column2.ColumnName.ToString() != "0")
+                                if (dataColumn.ColumnName.ToString() != "0")
                                 {
                                     // if the column has _MODULE or TABLE columns, store the into module and table variables
-                                    if (groupTable.Columns.Contains(column2.ColumnName.ToString() + "_MODULE"))
+                                    if (groupTable.Columns.Contains(dataColumn.ColumnName.ToString() + "_MODULE"))
                                     {
-                                        module = row[column2.ColumnName.ToString() + "_MODULE"].ToString();
+                                        module = row[dataColumn.ColumnName.ToString() + "_MODULE"].ToString();
                                     }
-                                    if (groupTable.Columns.Contains(column2.ColumnName.ToString() + "_TABLE"))
+                                    if (groupTable.Columns.Contains(dataColumn.ColumnName.ToString() + "_TABLE"))
                                     {
-                                        table = row[column2.ColumnName.ToString() + "_TABLE"].ToString();
+                                        table = row[dataColumn.ColumnName.ToString() + "_TABLE"].ToString();
                                     }
 
                                     // if the value in _MODULE column is 0, then the value is located in the same module where our menu cell was found...
@@ -609,10 +609,10 @@ namespace DCTDomain
                                         module = moduleID.ToString();
                                     }
 
-                                    if (column2.ColumnName.ToString() == "Var") // we've found our data in var table...
+                                    if (dataColumn.ColumnName.ToString() == "Var") // we've found our data in var table...
                                     {
                                         // make a group item if column actual var value is 0
-                                        if (column == "0")
+                                        if (cellValue == "0")
                                         {
                                             childGroup = new ItemGroup(m_drive, Convert.ToInt32(module), Convert.ToInt32(table), 0);
 
@@ -631,7 +631,7 @@ namespace DCTDomain
                                         else
                                         {
                                             // upload item
-                                            childItem = UploadItemFromDrive(ref rootGroup, Convert.ToInt32(module), Convert.ToInt32(table), Convert.ToInt32(column), usedStoredInfo, sessionID);
+                                            childItem = UploadItemFromDrive(ref rootGroup, Convert.ToInt32(module), Convert.ToInt32(table), Convert.ToInt32(cellValue), usedStoredInfo, sessionID);
                                             if (childItem == null)
                                             {
                                                 // Failed to upload item.
@@ -648,52 +648,52 @@ namespace DCTDomain
                                             if (module == "-1" || module == "65535")
                                             {
                                                 Int16 rowT = Convert.ToInt16(table);
-                                                Int16 rowV = Convert.ToInt16(column);
+                                                Int16 rowV = Convert.ToInt16(cellValue);
 
                                                 Int32 merged = rowT << 16;
                                                 merged += rowV & 0xffff;
 
-                                                column = Convert.ToString(merged);
+                                                cellValue = Convert.ToString(merged);
 
                                                 if (childGroup != null)
                                                 {
-                                                    ItemAttribute attr2 = new ItemAttribute(m_drive, moduleID, tableID, counter, column2.ColumnName.ToString());
-                                                    attr2.Value = column.ToString();
-                                                    childGroup.AddElement(attr2);
+                                                    ItemAttribute attr = new ItemAttribute(m_drive, moduleID, tableID, counter, dataColumn.ColumnName.ToString());
+                                                    attr.Value = cellValue.ToString();
+                                                    childGroup.AddElement(attr);
                                                 }
                                                 else if (childItem != null)
                                                 {
-                                                    ItemAttribute attr2 = new ItemAttribute(m_drive, moduleID, tableID, counter, m_attributeMenuText + column2.ColumnName.ToString());
-                                                    attr2.Value = column.ToString();
-                                                    childItem.AddElement(attr2);
+                                                    ItemAttribute attr = new ItemAttribute(m_drive, moduleID, tableID, counter, m_attributeMenuText + dataColumn.ColumnName.ToString());
+                                                    attr.Value = cellValue.ToString();
+                                                    childItem.AddElement(attr);
                                                 }
                                             }
                                             // the attribute has module, table and row values set.
-                                            else if (table != "0" && column != "0")
+                                            else if (table != "0" && cellValue != "0")
                                             {
                                                 if (childGroup != null)
-                                                    UploadAttributeFromDrive(childGroup, Convert.ToInt32(module), Convert.ToInt32(table), Convert.ToInt32(column), column2.ColumnName.ToString(), usedStoredInfo, sessionID);
+                                                    UploadAttributeFromDrive(childGroup, Convert.ToInt32(module), Convert.ToInt32(table), Convert.ToInt32(cellValue), dataColumn.ColumnName.ToString(), usedStoredInfo, sessionID);
                                                 else if (childItem != null)
-                                                    UploadAttributeFromDrive(childItem, Convert.ToInt32(module), Convert.ToInt32(table), Convert.ToInt32(column), m_attributeMenuText + column2.ColumnName.ToString(), usedStoredInfo, sessionID);
+                                                    UploadAttributeFromDrive(childItem, Convert.ToInt32(module), Convert.ToInt32(table), Convert.ToInt32(cellValue), m_attributeMenuText + dataColumn.ColumnName.ToString(), usedStoredInfo, sessionID);
                                             }
                                         }
                                         else if (childGroup != null)
                                         {
-                                            ItemAttribute attr3 = new ItemAttribute(m_drive, moduleID, tableID, counter, m_attributeMenuText + column2.ColumnName.ToString());
-                                            attr3.Value = column.ToString();
-                                            childGroup.AddElement(attr3);
+                                            ItemAttribute attr = new ItemAttribute(m_drive, moduleID, tableID, counter, m_attributeMenuText + dataColumn.ColumnName.ToString());
+                                            attr.Value = cellValue.ToString();
+                                            childGroup.AddElement(attr);
                                         }
                                         else if (childItem != null)
                                         {
-                                            ItemAttribute attr4 = new ItemAttribute(m_drive, moduleID, tableID, counter, m_attributeMenuText + column2.ColumnName.ToString());
-                                            attr4.Value = column.ToString();
-                                            childItem.AddElement(attr4);
+                                            ItemAttribute attr = new ItemAttribute(m_drive, moduleID, tableID, counter, m_attributeMenuText + dataColumn.ColumnName.ToString());
+                                            attr.Value = cellValue.ToString();
+                                            childItem.AddElement(attr);
                                         }
                                     }
 
                                     // clear all variables before they're reused in the next loop
                                     // clear col, mod and table for re-use
-                                    column = string.Empty;
+                                    cellValue = string.Empty;
                                     table = string.Empty;
                                     module = string.Empty;
                                 }
@@ -732,11 +732,11 @@ namespace DCTDomain
                         rootGroup.AddElement(group);
                     rootGroup.GroupLoadedFromDrive = true;
 
-                    foreach (Element element2 in rootGroup.Children)
+                    foreach (Element child in rootGroup.Children)
                     {
-                        if (downloadWholeTreeStructure && element2 is ItemGroup && element2.Visible)
+                        if (downloadWholeTreeStructure && child is ItemGroup && child.Visible)
                         {
-                            childGroup = (ItemGroup)element2;
+                            childGroup = (ItemGroup)child;
                             if (!UploadGroupFromDrive(ref childGroup, childGroup.Module, childGroup.Table, ref downloadWholeTreeStructure, usedStoredInfo, sessionID))
                             {
                                 return false; // failed
@@ -744,11 +744,11 @@ namespace DCTDomain
                         }
                     }
 
-                    foreach (Element element2 in rootGroup.Children)
+                    foreach (Element child in rootGroup.Children)
                     {
-                        if ((element2 is ItemGroup) && (!element2.Visible))
+                        if ((child is ItemGroup) && (!child.Visible))
                         {
-                            ((ItemGroup)element2).GroupLoadedFromDrive = true;
+                            ((ItemGroup)child).GroupLoadedFromDrive = true;
                         }
                     }
                 }
