@@ -1416,20 +1416,20 @@ namespace DCTDomain
                 attribute.AddElement(attr);
             }
 
-            byte[] value1 = null;
+            byte[] raw = null;
             // A constant is read live from the drive when possible, first as a special type and
             // then as a plain type. The stored Value is the fallback.
             if (m_typeConverter.IsSpecialType(Convert.ToInt32(row["Type"]))
-                && GetItemValueAsArrayForSpecialType(moduleID, tableID, rowID, Convert.ToInt32(row["Type"]), ref value1))
+                && GetItemValueAsArrayForSpecialType(moduleID, tableID, rowID, Convert.ToInt32(row["Type"]), ref raw))
             {
-                attribute.Value = value1;
+                attribute.Value = raw;
                 return true;
             }
 
-            if (m_extMsgIntf.GetParameterValue(m_userID, moduleID, tableID, rowID, m_typeConverter.GetIECSize(Convert.ToInt32(row["Type"])), ref value1))
+            if (m_extMsgIntf.GetParameterValue(m_userID, moduleID, tableID, rowID, m_typeConverter.GetIECSize(Convert.ToInt32(row["Type"])), ref raw))
             {
                 string value = string.Empty;
-                if (m_typeConverter.ConvertToType(value1, Convert.ToInt32(row["Type"]), ref value))
+                if (m_typeConverter.ConvertToType(raw, Convert.ToInt32(row["Type"]), ref value))
                 {
                     attribute.Value = value;
                     return true;
@@ -1495,10 +1495,10 @@ namespace DCTDomain
                 }
                 if (!m_typeConverter.IsSpecialType(type))
                 {
-                    string value1 = "";
-                    if (GetItemValueAsString(moduleID, tableID, rowID, type, ref value1))
+                    string valueStr = "";
+                    if (GetItemValueAsString(moduleID, tableID, rowID, type, ref valueStr))
                     {
-                        attribute.Value = value1;
+                        attribute.Value = valueStr;
                     }
                     else
                     {
@@ -1507,10 +1507,10 @@ namespace DCTDomain
                 }
                 else
                 {
-                    byte[] value1 = null;
-                    if (GetItemValueAsArrayForSpecialType(moduleID, tableID, rowID, type, ref value1))
+                    byte[] raw = null;
+                    if (GetItemValueAsArrayForSpecialType(moduleID, tableID, rowID, type, ref raw))
                     {
-                        attribute.Value = value1;
+                        attribute.Value = raw;
                     }
                     else
                     {
@@ -1571,10 +1571,10 @@ namespace DCTDomain
                     }
                     else
                     {
-                        byte[] value1 = null;
-                        if (GetItemValueAsArrayForSpecialType(attrs[i].Module, attrs[i].Table, attrs[i].Row, attrs[i].Type, ref value1))
+                        byte[] raw = null;
+                        if (GetItemValueAsArrayForSpecialType(attrs[i].Module, attrs[i].Table, attrs[i].Row, attrs[i].Type, ref raw))
                         {
-                            attrs[i].Value = value1;
+                            attrs[i].Value = raw;
                         }
                     }
                 }
@@ -1585,10 +1585,10 @@ namespace DCTDomain
                 {
                     if (!m_typeConverter.IsSpecialType((int)types[i]))
                     {
-                        string value1 = string.Empty;
-                        if (m_typeConverter.ConvertToType(values[i], (int)types[i], ref value1))
+                        string valueStr = string.Empty;
+                        if (m_typeConverter.ConvertToType(values[i], (int)types[i], ref valueStr))
                         {
-                            attrs[i].Value = value1;
+                            attrs[i].Value = valueStr;
                         }
                     }
                     else
@@ -2195,17 +2195,17 @@ namespace DCTDomain
                         // read the value after writing it and update the same value to DCT
                         // - use GetValueFromDrive to bring value back to DCT
 
-                        object value2 = string.Empty;
-                        if (this.GetItemValueFromDrive(item, ref value2))
+                        object readBackValue = string.Empty;
+                        if (this.GetItemValueFromDrive(item, ref readBackValue))
                         {
                             // If the drive kept a different value, for example because of
                             // clamping, the item shows the drive's value when it belongs to this
                             // drive, and status reports UnknownError.
-                            if (Convert.ToString(value2) != Convert.ToString(value))
+                            if (Convert.ToString(readBackValue) != Convert.ToString(value))
                             {
                                 if (item.Drive == m_drive)
                                 {
-                                    item.SetValue(value2);
+                                    item.SetValue(readBackValue);
                                 }
                                 status = (byte)WriteValueStatus.UnknownError;
                             }
@@ -2352,11 +2352,11 @@ namespace DCTDomain
                         // raw-bytes handling.
                         if (((ItemAttribute)elem).Name == "Var")
                         {
-                            foreach (Element elem2 in ((ItemAttribute)elem).Children)
+                            foreach (Element child in ((ItemAttribute)elem).Children)
                             {
-                                if (((AttributeValue)elem2).Name.Equals("Type"))
+                                if (((AttributeValue)child).Name.Equals("Type"))
                                 {
-                                    typeN = Convert.ToInt32(((AttributeValue)elem2).Value);
+                                    typeN = Convert.ToInt32(((AttributeValue)child).Value);
                                     break;
                                 }
                             }
@@ -2376,11 +2376,11 @@ namespace DCTDomain
                             }
                             else
                             {
-                                byte[] value1 = null;
+                                byte[] raw = null;
 
-                                if (GetItemValueAsArrayForSpecialType(varModule, varTable, varRow, typeN, ref value1) == true)
+                                if (GetItemValueAsArrayForSpecialType(varModule, varTable, varRow, typeN, ref raw) == true)
                                 {
-                                    value = value1;
+                                    value = raw;
                                     return true;
                                 }
                             }
@@ -2467,11 +2467,11 @@ namespace DCTDomain
                     }
                     else
                     {
-                        byte[] value1 = null;
+                        byte[] raw = null;
 
-                        if (GetItemValueAsArrayForSpecialType(varModule, varTable, varRow, typeN, ref value1) == true)
+                        if (GetItemValueAsArrayForSpecialType(varModule, varTable, varRow, typeN, ref raw) == true)
                         {
-                            value = value1;
+                            value = raw;
                             return true;
                         }
                     }
@@ -2628,9 +2628,9 @@ namespace DCTDomain
                     break;
                 case SignalCategoryType.VariableName:
                     {
-                        List<string> vcxList = new List<string>();
-                        vcxList.Add(signal.Signal);
-                        if (!m_extMsgIntf.GetVariableMtrs(vcxList, out mtrList))
+                        List<string> variableNames = new List<string>();
+                        variableNames.Add(signal.Signal);
+                        if (!m_extMsgIntf.GetVariableMtrs(variableNames, out mtrList))
                             return 0;
                     }
                     break;
