@@ -3159,19 +3159,19 @@ namespace DCTDomain
                     id.APIFirmwareInterface = strValue;
 
                 // Get microdrive module list address.
-                UInt32? tableAddress = new UInt32?(0x300);
-                UInt32? flashAddress = new UInt32?();
-                UInt16 count = 0;
-                UInt32? ID = TargetInfo.GetModuleListRAMAddress(ic.GetAsString(identfication.WelvoviaCode), identfication.DeviceType);
-                if (ID != null)
+                UInt32? flashHeaderAddress = 0x300;
+                UInt32? tableListAddress = null;
+                UInt16 tableCount = 0;
+                UInt32? moduleListAddress = TargetInfo.GetModuleListRAMAddress(ic.GetAsString(identfication.WelvoviaCode), identfication.DeviceType);
+                if (moduleListAddress != null)
                 {
                     ModuleList list = GetModuleList((UInt32)TargetInfo.GetModuleListRAMAddress(ic.GetAsString(identfication.WelvoviaCode), identfication.DeviceType));
-                    // Only the first module list entry supplies the flash address and table count.
-                    flashAddress = list.ModuleListEntries[0].Address;
-                    count = list.ModuleListEntries[0].TableCount;
+                    // Only the first module list entry supplies the table list address and count.
+                    tableListAddress = list.ModuleListEntries[0].Address;
+                    tableCount = list.ModuleListEntries[0].TableCount;
                 }
 
-                MicroCommunicationHandler com = SetMicroCommunication(tableAddress, flashAddress, count, MicroModuleType.APPL);
+                MicroCommunicationHandler com = SetMicroCommunication(flashHeaderAddress, tableListAddress, tableCount, MicroModuleType.APPL);
                 try
                 {
                     // File communication is switched off so the identity table is read from the
