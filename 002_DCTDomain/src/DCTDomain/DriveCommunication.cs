@@ -509,7 +509,7 @@ namespace DCTDomain
                                             {
                                                 // A non-zero OptVar links to module 0, table 80. The
                                                 // stored-info flag is the one forced off for 111/110.
-                                                UploadAttributeFromDrive(childGroup, Convert.ToInt32(0), 80, Convert.ToInt32(row["OptVar"]), "OptVar", usedStoredInfo, sessionID);
+                                                UploadAttributeFromDrive(childGroup, 0, 80, Convert.ToInt32(row["OptVar"]), "OptVar", usedStoredInfo, sessionID);
                                             }
                                         }
                                         // Child groups are collected and added after all items, so
@@ -959,7 +959,7 @@ namespace DCTDomain
                             else
                             {
                                 // Lookup attributes always read from module 0.
-                                UploadAttributeFromDrive(newItem, Convert.ToInt32(0), Convert.ToInt32(item[dataRowColumn.ColumnName + "Table"]), Convert.ToInt32(item[dataRowColumn]), dataRowColumn.ColumnName.ToString(), UseStoredInfo, sessionID);
+                                UploadAttributeFromDrive(newItem, 0, Convert.ToInt32(item[dataRowColumn.ColumnName + "Table"]), Convert.ToInt32(item[dataRowColumn]), dataRowColumn.ColumnName.ToString(), UseStoredInfo, sessionID);
                                 continue;
                             }
                         }
@@ -974,7 +974,7 @@ namespace DCTDomain
                                     continue;
                                 }
 
-                                UploadAttributeFromDrive(newItem, Convert.ToInt32(0), 80, Convert.ToInt32(item["UnitCPVar"]), dataRowColumn.ColumnName.ToString(), UseStoredInfo, sessionID);
+                                UploadAttributeFromDrive(newItem, 0, 80, Convert.ToInt32(item["UnitCPVar"]), dataRowColumn.ColumnName.ToString(), UseStoredInfo, sessionID);
                                 continue;
                             }
                         }
@@ -2360,9 +2360,9 @@ namespace DCTDomain
                                     break;
                                 }
                             }
-                            varModule = Convert.ToInt32(((ItemAttribute)elem).Module);
-                            varTable = Convert.ToInt32(((ItemAttribute)elem).Table);
-                            varRow = Convert.ToInt32(((ItemAttribute)elem).Row);
+                            varModule = elem.Module;
+                            varTable = elem.Table;
+                            varRow = elem.Row;
 
                             if (!m_typeConverter.IsSpecialType(typeN))
                             {
@@ -2452,9 +2452,9 @@ namespace DCTDomain
                         return false;
                     }
 
-                    varModule = Convert.ToInt32(element.Module);
-                    varTable = Convert.ToInt32(element.Table);
-                    varRow = Convert.ToInt32(element.Row);
+                    varModule = element.Module;
+                    varTable = element.Table;
+                    varRow = element.Row;
 
                     if (!m_typeConverter.IsSpecialType(typeN))
                     {
