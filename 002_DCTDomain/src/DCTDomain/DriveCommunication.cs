@@ -874,11 +874,11 @@ namespace DCTDomain
                 ItemAttribute attribute = new ItemAttribute(m_drive, moduleID, tableID, rowID, "Format");
                 if (FindCorrectAttributeValue(ref attribute, moduleID, tableID, rowID, attribute.Name, 0, UseStoredInfo, sessionID))
                 {
-                    foreach (Element children in attribute.Children)
+                    foreach (Element child in attribute.Children)
                     {
-                        if (((AttributeValue)children).Name.Equals("Text"))
+                        if (((AttributeValue)child).Name.Equals("Text"))
                         {
-                            formatString = (string)((AttributeValue)children).Value;
+                            formatString = (string)((AttributeValue)child).Value;
                         }
                     }
                 }
@@ -903,11 +903,11 @@ namespace DCTDomain
                 ItemAttribute attribute = new ItemAttribute(m_drive, moduleID, tableID, rowID, "Text");
                 if (FindCorrectAttributeValue(ref attribute, moduleID, tableID, rowID, attribute.Name, 0, UseStoredInfo, sessionID))
                 {
-                    foreach (Element children in attribute.Children)
+                    foreach (Element child in attribute.Children)
                     {
-                        if (((AttributeValue)children).Name.Equals("Text"))
+                        if (((AttributeValue)child).Name.Equals("Text"))
                         {
-                            text = (string)((AttributeValue)children).Value;
+                            text = (string)((AttributeValue)child).Value;
                         }
                     }
                 }
