@@ -174,11 +174,11 @@ namespace DCTDomain
 			{
 				switch (Info.DriveModelType)
 				{
-					case 10:
+					case (int)DriveModel.Micro:
 						return DriveModel.Micro;
-					case 100:
+					case (int)DriveModel.Mondeo:
 						return DriveModel.Mondeo;
-					case 20:
+					case (int)DriveModel.Twenty:
 						return DriveModel.Twenty;
 					default:
 						return DriveModel.Undefined;
