@@ -23,9 +23,9 @@ namespace DCTDomain
         /// requests of this size.
         /// </summary>
         private const byte m_tempDataLength = 14;
-        private const byte m_flashMemoryType = (byte)2;
-        private const byte m_ramMemoryType = (byte)3;
-        private const byte m_eepromMemoryType = (byte)8;
+        private const byte m_flashMemoryType = 2;
+        private const byte m_ramMemoryType = 3;
+        private const byte m_eepromMemoryType = 8;
         /// <summary>
         /// A block read may fail this many times in a row before ReadMicroMemory gives up and
         /// returns false. A successful read resets the count.
@@ -171,10 +171,10 @@ namespace DCTDomain
             {
                 // Package entries are grouped by the table list base address, so the same table ID
                 // in a different memory layout does not collide.
-                VFile temp = FileCommunication.VCGFile.GetFile(ActualTableListBaseAddress.ToString(), ID.ToString());
-                if (temp != null && temp is FileHandler.VBNFile)
+                VFile packageFile = FileCommunication.VCGFile.GetFile(ActualTableListBaseAddress.ToString(), ID.ToString());
+                if (packageFile != null && packageFile is FileHandler.VBNFile)
                 {
-                    return (FileHandler.VBNFile)temp;
+                    return (FileHandler.VBNFile)packageFile;
                 }
             }
 
@@ -391,18 +391,18 @@ namespace DCTDomain
                     takeLastByteOnly = true;
                 }
 
-                int debugLoopStopper3 = -1;
+                int previousDestIndex = -1;
                 while (destIndex < count)
                 {
                     // Ensure app doesn't get into an infinite loop.
-                    if (destIndex == debugLoopStopper3 && previousRetryCount == retryCount)
+                    if (destIndex == previousDestIndex && previousRetryCount == retryCount)
                     {
                         throw new Exception ("More data could not be loaded.");
                     }
                     
                     // Maintain info about last read to check whether an infinite loop is occurring
                     previousRetryCount = retryCount;
-                    debugLoopStopper3 = destIndex;
+                    previousDestIndex = destIndex;
 
                     if (takeLastByteOnly == true && destIndex == 0)
                     {
@@ -414,7 +414,7 @@ namespace DCTDomain
                             // are used.
                             if (data.Length < tempData.Length)
                             {
-                                Array.Copy(tempData, 1, data, destIndex, (int)data.Length);
+                                Array.Copy(tempData, 1, data, destIndex, data.Length);
                                 destIndex += data.Length;
                             }
                             else
@@ -447,15 +447,15 @@ namespace DCTDomain
                             // jumps past count, which ends the loop.
                             if (destIndex + tempData.Length > data.Length)
                             {
-                                int tempLength = (int)data.Length - destIndex ;
+                                int tempLength = data.Length - destIndex ;
                                 Array.Copy(tempData, 0, data, destIndex, tempLength);                                
-                                destIndex += (int)tempData.Length;
+                                destIndex += tempData.Length;
                                 retryCount = 0;                                
                             }
                             else
                             {
                                 Array.Copy(tempData, 0, data, destIndex, tempData.Length);
-                                destIndex += (int)tempData.Length;
+                                destIndex += tempData.Length;
                                 retryCount = 0;
                             }
                         }
