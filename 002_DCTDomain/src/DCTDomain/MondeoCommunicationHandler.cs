@@ -130,20 +130,20 @@ namespace DCTDomain
                 // columnIndx stays null and the layout is not shared.
                 if (m_ColumnIndexTable != null)
                 {
-                    foreach (DataRow hashT in m_ColumnIndexTable.Rows)
+                    foreach (DataRow indexRow in m_ColumnIndexTable.Rows)
                     {
-                        if (hashT["Table_MODULE"].ToString() == (moduleID).ToString() && hashT["Table_TABLE"].ToString() == tableID.ToString())
+                        if (indexRow["Table_MODULE"].ToString() == (moduleID).ToString() && indexRow["Table_TABLE"].ToString() == tableID.ToString())
                         {
-                            columnIndx = hashT["titlePtr"].ToString();
+                            columnIndx = indexRow["titlePtr"].ToString();
                             break;
                         }
                     }
-                    foreach (DataRow hashT in m_ColumnIndexTable.Rows)
+                    foreach (DataRow indexRow in m_ColumnIndexTable.Rows)
                     {
-                        if (columnIndx == hashT["titlePtr"].ToString())
+                        if (columnIndx == indexRow["titlePtr"].ToString())
                         {
-                            newModule = Convert.ToInt32(hashT["Table_MODULE"].ToString());
-                            newTable = Convert.ToInt32(hashT["Table_TABLE"].ToString());
+                            newModule = Convert.ToInt32(indexRow["Table_MODULE"].ToString());
+                            newTable = Convert.ToInt32(indexRow["Table_TABLE"].ToString());
                             if (!MTColTable.ContainsKey((newModule << 16) + newTable))
                             {
                                 MTColTable.Add((newModule << 16) + newTable, columnInfo);
@@ -189,11 +189,11 @@ namespace DCTDomain
                 }
 
                 // Get row count
-                int coutRow = 0;
+                int rowCount = 0;
 
-                m_extMsgIntf.GetRowCount(m_userID, moduleID, tableID, ref coutRow);
+                m_extMsgIntf.GetRowCount(m_userID, moduleID, tableID, ref rowCount);
 
-                if ((coutRow == 0))
+                if ((rowCount == 0))
                 {
                     return new DataTable();
                 }
@@ -251,7 +251,7 @@ namespace DCTDomain
                         newRow = tablePart.NewRow();
                         newRow["Name"] = columnName;
                         newRow["Type"] = Convert.ToInt32(columnType);
-                        newRow["Size"] = Convert.ToInt32(columnSize);
+                        newRow["Size"] = columnSize;
                         tablePart.Rows.Add(newRow);
                         columnName = string.Empty;
                         columnType = "0";
@@ -336,8 +336,8 @@ namespace DCTDomain
                             SizeOfVariable = (Convert.ToUInt16(tableColumnData[dataLoc++]) << 8) + Convert.ToUInt16(tableColumnData[dataLoc++]);
                             DataRow newRow = tablePart.NewRow();
                             newRow["Name"] = ColumnName;
-                            newRow["Type"] = Convert.ToInt32(ColumnType);
-                            newRow["Size"] = Convert.ToInt32(SizeOfVariable);
+                            newRow["Type"] = ColumnType;
+                            newRow["Size"] = SizeOfVariable;
                             tablePart.Rows.Add(newRow);
                             ColumnType = 0;
                             SizeOfVariable = 0;
