@@ -149,8 +149,8 @@ namespace DCTDomain
             {
                 // The tree goes in first, then the conversion tables, then the special formats.
                 // Each of the later two is appended as a new section at the end of the root.
-                XmlElement m_parentNode = m_document.DocumentElement;
-                XAddGroup(ref m_parentNode, rootgroup);
+                XmlElement parentNode = m_document.DocumentElement;
+                XAddGroup(ref parentNode, rootgroup);
                 AddConvPairTables(convPairTables);
                 AddSpecialDataTypeFormats(SDTFManager);
             }
@@ -213,14 +213,14 @@ namespace DCTDomain
                         throw new Exception("CSV format not supported.");
                 }
 
-                XslCompiledTransform m_XSLTransform = new XslCompiledTransform(false);
+                XslCompiledTransform xslTransform = new XslCompiledTransform(false);
                 string styleSheetPath = string.Empty;
                 // CodeBase is a URI, so its local path is taken; unlike Location it names the
                 // original folder, not a shadow copy. The style sheet is loaded from the folder of
                 // the executing assembly, not from the working directory.
                 styleSheetPath += Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
                 styleSheetPath += styleSheetName;
-                m_XSLTransform.Load(styleSheetPath);
+                xslTransform.Load(styleSheetPath);
                 // The StreamWriter is closed explicitly so that the buffered data is written to the
                 // file, and by the using block when the transform throws.
                 using (TextWriter writer = new StreamWriter(filePath))
@@ -236,7 +236,7 @@ namespace DCTDomain
                     XmlTextReader xmlReader = new XmlTextReader(mStream);
                     // The transform reads a serialized copy of the document rather than the live tree,
                     // and takes no argument list.
-                    m_XSLTransform.Transform(xmlReader, null, writer);
+                    xslTransform.Transform(xmlReader, null, writer);
                     writer.Close();
                 }
             }
@@ -291,9 +291,7 @@ namespace DCTDomain
             string xPath = "//ItemGroup[@" + m_moduleName + "='" + parent.Module.ToString() 
                 + "' and @" + m_tableName + "='" + parent.Table.ToString() 
                 + "' and @" + m_rowName + "='" + parent.Row.ToString() + "']";
-            XmlNode node = m_document.SelectSingleNode(xPath);
-
-            return node;
+            return m_document.SelectSingleNode(xPath);
         }
 
         /// <summary>
@@ -684,23 +682,23 @@ namespace DCTDomain
 
         public void XAddItem(ref XmlElement parentNode, Element element)
         {
-            Item parent = element as Item;
+            Item item = element as Item;
 
             XmlElement itemNode = m_document.CreateElement(m_itemName);
 
             XmlElement itemTypeNode = m_document.CreateElement(m_typeName);
-            XmlText itemType = m_document.CreateTextNode(parent.Type.ToString());
+            XmlText itemType = m_document.CreateTextNode(item.Type.ToString());
             itemTypeNode.AppendChild(itemType);
             itemNode.AppendChild(itemTypeNode);
 
-            itemNode.SetAttribute(m_moduleName, parent.Module.ToString());
-            itemNode.SetAttribute(m_tableName, parent.Table.ToString());
-            itemNode.SetAttribute(m_rowName, parent.Row.ToString());
+            itemNode.SetAttribute(m_moduleName, item.Module.ToString());
+            itemNode.SetAttribute(m_tableName, item.Table.ToString());
+            itemNode.SetAttribute(m_rowName, item.Row.ToString());
             // DefaultIndex is written only when it is non-empty. On load, an absent attribute
             // reads back as the empty string, so the round trip matches.
-            if (parent.DefaultIndex != string.Empty)
+            if (item.DefaultIndex != string.Empty)
             {
-                itemNode.SetAttribute(m_defaultIndex, parent.DefaultIndex);
+                itemNode.SetAttribute(m_defaultIndex, item.DefaultIndex);
             }
 
             // Child elements are written after the Type child, so Type always comes first inside
@@ -712,17 +710,17 @@ namespace DCTDomain
 
         public void XAddGroup(ref XmlElement parentNode, Element element)
         {
-            ItemGroup parent = element as ItemGroup;
+            ItemGroup group = element as ItemGroup;
 
             XmlElement groupNode = m_document.CreateElement(m_itemGroupName);
-            groupNode.SetAttribute(m_moduleName, parent.Module.ToString());
-            groupNode.SetAttribute(m_tableName, parent.Table.ToString());
-            groupNode.SetAttribute(m_rowName, parent.Row.ToString());
-            groupNode.SetAttribute(m_defaultName, parent.DefaultName);
+            groupNode.SetAttribute(m_moduleName, group.Module.ToString());
+            groupNode.SetAttribute(m_tableName, group.Table.ToString());
+            groupNode.SetAttribute(m_rowName, group.Row.ToString());
+            groupNode.SetAttribute(m_defaultName, group.DefaultName);
             // The booleans are written with bool.ToString as "True" or "False", which
             // bool.TryParse reads back regardless of case.
-            groupNode.SetAttribute(m_noIndex, parent.NoIndex.ToString());
-            groupNode.SetAttribute(m_loaded, parent.GroupLoadedFromDrive.ToString());
+            groupNode.SetAttribute(m_noIndex, group.NoIndex.ToString());
+            groupNode.SetAttribute(m_loaded, group.GroupLoadedFromDrive.ToString());
 
             XAddElements(ref groupNode, element);
 
@@ -1191,22 +1189,22 @@ namespace DCTDomain
 
         private void GetSDTFIsFromXML(XmlNode node, ref CommUtils.SpecialDataTypeFormatManager SDTFManager)
         {
-            foreach (XmlNode SDTFIRootNode in node.ChildNodes)
+            foreach (XmlNode SDTFINode in node.ChildNodes)
             {
                 int iecType = 0;
                 // The IECType and FormatString attributes and each member's Offset, Type,
                 // TableSize and Name attributes are all required. If one is absent, the indexer
                 // returns null and reading Value throws.
-                if (!Int32.TryParse(SDTFIRootNode.Attributes[m_SDTFIIECTypeName].Value, out iecType))
+                if (!Int32.TryParse(SDTFINode.Attributes[m_SDTFIIECTypeName].Value, out iecType))
                 {
                     throw new Exception("Failed to parse IEC type.");
                 }
                 List<CommUtils.TypeMemberInfo> membersList = new List<CommUtils.TypeMemberInfo>();
                 // The member list must be the first child of each format info. Other layouts are
                 // rejected even if the member list appears later.
-                if (SDTFIRootNode.HasChildNodes && SDTFIRootNode.ChildNodes[0].Name.Equals(m_TMIRootName))
+                if (SDTFINode.HasChildNodes && SDTFINode.ChildNodes[0].Name.Equals(m_TMIRootName))
                 {
-                    foreach (XmlNode memberNode in SDTFIRootNode.ChildNodes[0].ChildNodes)
+                    foreach (XmlNode memberNode in SDTFINode.ChildNodes[0].ChildNodes)
                     {
                         string valueString = string.Empty;
                         int offset = 0;
@@ -1237,7 +1235,7 @@ namespace DCTDomain
                 {
                     throw new Exception("Type member infos are missing.");
                 }
-                string formatString = SDTFIRootNode.Attributes[m_SDTFIFormatStringName].Value;
+                string formatString = SDTFINode.Attributes[m_SDTFIFormatStringName].Value;
                 // Each format info is handed the manager it is added to.
                 CommUtils.SpecialDataTypeFormatInfo format = new CommUtils.SpecialDataTypeFormatInfo(iecType, membersList, formatString, SDTFManager);
                 SDTFManager.SpecialDataTypeDefaultFormatInformation.Add(format);
@@ -1246,7 +1244,7 @@ namespace DCTDomain
 
         private void GetFormatTextsFromXML(XmlNode node, ref CommUtils.SpecialDataTypeFormatManager SDTFManager)
         {
-            List<CommUtils.FormatterText> formatTalbesList = new List<CommUtils.FormatterText>();
+            List<CommUtils.FormatterText> formatTextsList = new List<CommUtils.FormatterText>();
             foreach (XmlNode formatTextNode in node.ChildNodes)
             {
                 string valueString = string.Empty;
@@ -1270,16 +1268,16 @@ namespace DCTDomain
                 }
                 string formatText = formatTextNode.Attributes[m_valueName].Value;
                 CommUtils.FormatterText textElem = new CommUtils.FormatterText(module, table, row, formatText);
-                formatTalbesList.Add(textElem);
+                formatTextsList.Add(textElem);
             }
             // This replaces the manager's whole text list rather than appending to it. An empty
             // FormatTexts section therefore leaves an empty list.
-            SDTFManager.FormatterTexts = formatTalbesList;
+            SDTFManager.FormatterTexts = formatTextsList;
         }
 
         private void GetFormatStringsFromXML(XmlNode node, ref CommUtils.SpecialDataTypeFormatManager SDTFManager)
         {
-            List<CommUtils.FormatterString> formatTablesList = new List<CommUtils.FormatterString>();
+            List<CommUtils.FormatterString> formatStringsList = new List<CommUtils.FormatterString>();
             foreach (XmlNode formatStringNode in node.ChildNodes)
             {
                 string valueString = string.Empty;
@@ -1302,12 +1300,12 @@ namespace DCTDomain
                     throw new Exception("Failed to parse row from the value " + valueString + ".");
                 }
                 string formatString = formatStringNode.Attributes[m_valueName].Value;
-                CommUtils.FormatterString textElem = new CommUtils.FormatterString(module, table, row, formatString);
-                formatTablesList.Add(textElem);
+                CommUtils.FormatterString stringElem = new CommUtils.FormatterString(module, table, row, formatString);
+                formatStringsList.Add(stringElem);
             }
             // This replaces the manager's whole string list. Only Module, Table, Row and Value
             // attributes are read, and all four are required.
-            SDTFManager.FormatterStrings = formatTablesList;
+            SDTFManager.FormatterStrings = formatStringsList;
         }
     }
 }
