@@ -279,20 +279,20 @@ namespace DCTDomain
 		/// Stops at the first element with index 0, so the numbering covers only the part of the
 		/// path below that element.
 		/// </summary>
-		private void GetUIIndexLoop(Element Element, ref string Value) {
-			int _index = Element.GetIndexInParent();
+		private void GetUIIndexLoop(Element element, ref string Value) {
+			int index = element.GetIndexInParent();
 			
-			if (_index == 0) {
+			if (index == 0) {
 				return;
 			}
 			
 			if (Value == string.Empty) {
-				Value = Convert.ToString(_index);
+				Value = Convert.ToString(index);
 			} else {
-				Value = Convert.ToString(_index) +"." + Value;
+				Value = Convert.ToString(index) +"." + Value;
 			}
 			
-			GetUIIndexLoop(Element.Parent, ref Value);
+			GetUIIndexLoop(element.Parent, ref Value);
 		}
 		
 		public abstract bool AddElement(Element element);
@@ -308,7 +308,7 @@ namespace DCTDomain
 			bool visible = true;
 
 			// In VCX parameter defaults, we want this
-			if (this is ItemGroup && WelvoviaDefinitions.IsDownloadableTable(Convert.ToInt32(Table), Convert.ToInt32(Module)) == false) {
+			if (this is ItemGroup && WelvoviaDefinitions.IsDownloadableTable(Table, Module) == false) {
 				return false;
 			}
 			
