@@ -43,28 +43,28 @@ namespace DCTDomain
             List<DataTable> tables = new List<DataTable>();
 
 
-            ushort modTemp;
-            UInt32 tabTemp;
-            ushort tabTemp2;
+            ushort moduleID;
+            UInt32 moduleTableKey;
+            ushort tableID;
 
             foreach (ulong key in m_MTRTable.Keys)
             {
                 rows++;
-                modTemp = (ushort)(key >> 32);
-                // tabTemp keeps the module bits above the table bits, so the same table number in
-                // two modules counts as two tables. tabTemp2 is the table number alone, used for
-                // printing.
-                tabTemp=(UInt32)(key >>16);
-                tabTemp2= (ushort)(key >> 16);
-                if (!mod.Contains(modTemp))
+                moduleID = (ushort)(key >> 32);
+                // moduleTableKey keeps the module bits above the table bits, so the same table
+                // number in two modules counts as two tables. tableID is the table number alone,
+                // used for printing.
+                moduleTableKey=(UInt32)(key >>16);
+                tableID= (ushort)(key >> 16);
+                if (!mod.Contains(moduleID))
                 {
-                    mod.Add(modTemp);
+                    mod.Add(moduleID);
                 }
-                if (!tab.Contains(tabTemp))
+                if (!tab.Contains(moduleTableKey))
                 {
                     tables.Add(((DataRow)m_MTRTable[key]).Table);
-                    tab.Add(tabTemp);
-                    Console.WriteLine("M "+modTemp+" T "+tabTemp2);
+                    tab.Add(moduleTableKey);
+                    Console.WriteLine("M "+moduleID+" T "+tableID);
                 }
             }
             // Counts the columns of the first table seen for each distinct module-and-table key.
