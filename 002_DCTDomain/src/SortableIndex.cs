@@ -26,10 +26,10 @@ public class SortableIndex : IComparable
 
     List<T> SplitToList<T>(string s, string separator = ".")
     {
-        string[] xStr = new string[] { separator };
-        string[] arr = s.Split(xStr, StringSplitOptions.None);
+        string[] separators = new string[] { separator };
+        string[] parts = s.Split(separators, StringSplitOptions.None);
         List<T> list = new List<T>();
-        foreach (var v in arr)
+        foreach (var v in parts)
         {
             list.Add((T)Convert.ChangeType(v, typeof(T)));
         }
