@@ -55,7 +55,7 @@ internal class TableListEntry
     {
         if (data.Length == 5)
         {
-            m_ID = (byte)data[0];
+            m_ID = data[0];
             m_address = (ushort)((uint)data[2] << 8);
             m_address += (uint)data[1];
             m_rowCount = (ushort)(data[4] << 8);
@@ -64,7 +64,7 @@ internal class TableListEntry
         //FOR 5 AND 6
         if (data.Length == 6)
         {
-            m_ID = (byte)data[0];
+            m_ID = data[0];
             m_address = (uint)data[3] << 16;
             m_address += (uint)data[2] << 8;
             m_address += (uint)data[1];
