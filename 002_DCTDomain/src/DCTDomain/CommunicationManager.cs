@@ -54,10 +54,10 @@ namespace DCTDomain
 
 			try
 			{
-				object Loader = InitializeDataLink(settings);
-				// Settings of an unknown type give a null loader, which is passed to HMIMain as it
-				// is.
-				CommunicationObject = new HMI.HMIMain((IDataLinkLayer)Loader);
+				object dataLink = InitializeDataLink(settings);
+				// Settings of an unknown type give a null data link, which is passed to HMIMain
+				// as it is.
+				CommunicationObject = new HMI.HMIMain((IDataLinkLayer)dataLink);
 			}
 			catch (Exception e)
 			{
