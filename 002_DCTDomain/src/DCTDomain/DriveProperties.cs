@@ -57,8 +57,7 @@ namespace DCTDomain
             }
             // For "C:\dir\a.dpd" startIndex is 6 and the result is "a.dpd"; a trailing backslash
             // gives an empty name.
-            string fileName = filePath.Substring(startIndex + 1, filePath.Length - (startIndex + 1));
-            return fileName;
+            return filePath.Substring(startIndex + 1, filePath.Length - (startIndex + 1));
         }
 
         public string Version
