@@ -81,7 +81,7 @@ namespace Monitor {
 
       dataTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Render);
       dataTimer.Tick += new EventHandler(dataTimer_Tick);
-      dataTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)75);
+      dataTimer.Interval = new TimeSpan(0, 0, 0, 0, 75);
       dataTimer.Start();
       // Runs only while the panel is shown, so a removed panel is not kept alive.
       Loaded += delegate(Object s, RoutedEventArgs e) { System.Windows.Media.CompositionTarget.Rendering -= CompositionTarget_Rendering; System.Windows.Media.CompositionTarget.Rendering += CompositionTarget_Rendering; dataTimer.Start(); };
@@ -104,8 +104,7 @@ namespace Monitor {
       foreach (Line line in monitor.Lines) {
         List<System.Windows.Point> pts = line.GetBufferLocked();
         for (int i = 0; i < pts.Count; i++) {
-          System.Windows.Point p = pts[i];
-          lastX = (float)p.X;
+          lastX = (float)pts[i].X;
           dxRenderer.AppendPoint(chartID, (uint)line.LineID, lastX, (float)pts[i].Y);
         }
         line.ReleaseBuffer();
