@@ -203,8 +203,7 @@ namespace Monitor {
       GridLinePositions.Clear();
 
       double leftOffset, rightOffset;
-      Size rightAxisPanelSize = rightAxisPanel.RenderSize;
-      rightOffset = rightAxisPanelSize.Width;
+      rightOffset = rightAxisPanel.RenderSize.Width;
       leftOffset = leftAxisPanel.RenderSize.Width;
 
       // The plot width excludes the vertical axis panels on both sides. If they take all the
@@ -265,8 +264,7 @@ namespace Monitor {
     }
 
     private double RoundOff(double value) {
-      int rounded = (int)(Math.Round(value / 10)) * 10;
-      return rounded;
+      return (int)(Math.Round(value / 10)) * 10;
     }
 
     private double OffsetAt(double pos) {
