@@ -55,11 +55,11 @@ namespace Monitor {
     /// <summary>
     /// The counter is not interlocked, so lines must be created on one thread to get unique IDs.
     /// </summary>
-    private static int lineid = 0; //static to increment automatically for each instance.
+    private static int nextLineID = 0; //static to increment automatically for each instance.
     private int count = 0;
 
     public Line() {
-      LineID = lineid++;
+      LineID = nextLineID++;
       samplebuffer = new List<Point>();
       Autoscale = true;
       SmallestX = Double.NaN;
