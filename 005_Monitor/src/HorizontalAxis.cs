@@ -85,7 +85,7 @@ namespace Monitor {
       this.OriginTime = DateTime.Now;
 
       MouseWheel += new MouseWheelEventHandler(VerticalAxis_MouseWheel);
-      MouseMove += new MouseEventHandler(VerticalAxis_MouseMove);
+      MouseMove += new MouseEventHandler(HorizontalAxis_MouseMove);
       MouseDown += delegate(Object s, MouseButtonEventArgs e) { mouseDragging = true; CaptureMouse(); };
       MouseUp += delegate(Object s, MouseButtonEventArgs e) { mouseDragging = false; ReleaseMouseCapture(); };
       LostMouseCapture += delegate(Object s, MouseEventArgs e) { mouseDragging = false; };
@@ -160,7 +160,7 @@ namespace Monitor {
       InvalidateVisual();
     }
 
-    private void VerticalAxis_MouseMove(Object sender, MouseEventArgs e) {
+    private void HorizontalAxis_MouseMove(Object sender, MouseEventArgs e) {
       Cursor = Cursors.Hand;
       Point pos = e.GetPosition(this);
       if (mouseDragging) {
