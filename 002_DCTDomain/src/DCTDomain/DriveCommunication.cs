@@ -3165,7 +3165,7 @@ namespace DCTDomain
                 UInt32? moduleListAddress = TargetInfo.GetModuleListRAMAddress(ic.GetAsString(identfication.WelvoviaCode), identfication.DeviceType);
                 if (moduleListAddress != null)
                 {
-                    ModuleList list = GetModuleList((UInt32)TargetInfo.GetModuleListRAMAddress(ic.GetAsString(identfication.WelvoviaCode), identfication.DeviceType));
+                    ModuleList list = GetModuleList((UInt32)moduleListAddress);
                     // Only the first module list entry supplies the table list address and count.
                     tableListAddress = list.ModuleListEntries[0].Address;
                     tableCount = list.ModuleListEntries[0].TableCount;
