@@ -315,7 +315,7 @@ namespace DCTDomain
         }
 
         #region private functions
-        private void TITimerEvent(object obj)
+        private void TITimerEvent(object state)
         {
             // After 4900 ms, which is 490 ticks, without a call to OpenToolInterface, the
             // interface is considered closed and the next request reopens it.
@@ -604,7 +604,7 @@ namespace DCTDomain
 
                                     // if the value in _MODULE column is 0, then the value is located in the same module where our menu cell was found...
                                     // so we'll set the module variable to the module number of our menu cell.
-                                    if (module.ToString() == "0")
+                                    if (module == "0")
                                     {
                                         module = moduleID.ToString();
                                     }
@@ -639,7 +639,7 @@ namespace DCTDomain
                                             }
                                         }
                                     }
-                                    else // column2 != var
+                                    else // dataColumn != "Var"
                                     {
                                         // skip the element if module, row, or table is 0
                                         if (module != string.Empty && table != string.Empty)
@@ -658,13 +658,13 @@ namespace DCTDomain
                                                 if (childGroup != null)
                                                 {
                                                     ItemAttribute attr = new ItemAttribute(m_drive, moduleID, tableID, counter, dataColumn.ColumnName.ToString());
-                                                    attr.Value = cellValue.ToString();
+                                                    attr.Value = cellValue;
                                                     childGroup.AddElement(attr);
                                                 }
                                                 else if (childItem != null)
                                                 {
                                                     ItemAttribute attr = new ItemAttribute(m_drive, moduleID, tableID, counter, m_attributeMenuText + dataColumn.ColumnName.ToString());
-                                                    attr.Value = cellValue.ToString();
+                                                    attr.Value = cellValue;
                                                     childItem.AddElement(attr);
                                                 }
                                             }
@@ -680,13 +680,13 @@ namespace DCTDomain
                                         else if (childGroup != null)
                                         {
                                             ItemAttribute attr = new ItemAttribute(m_drive, moduleID, tableID, counter, m_attributeMenuText + dataColumn.ColumnName.ToString());
-                                            attr.Value = cellValue.ToString();
+                                            attr.Value = cellValue;
                                             childGroup.AddElement(attr);
                                         }
                                         else if (childItem != null)
                                         {
                                             ItemAttribute attr = new ItemAttribute(m_drive, moduleID, tableID, counter, m_attributeMenuText + dataColumn.ColumnName.ToString());
-                                            attr.Value = cellValue.ToString();
+                                            attr.Value = cellValue;
                                             childItem.AddElement(attr);
                                         }
                                     }
@@ -714,17 +714,17 @@ namespace DCTDomain
                     // this batch.
                     if (m_loadAllVarsAtOnce)
                     {
-                        List<Element> childGroups = new List<Element>();
-                        childGroups.AddRange(rootGroup.Children);
+                        List<Element> elementsToRead = new List<Element>();
+                        elementsToRead.AddRange(rootGroup.Children);
 
                         // Load variable values at once.
-                        // Add child groups
-                        foreach (Element group in rootGroup.Children.FindAll(delegate(Element e) { return !(e is ItemAttribute); }))
+                        // Add the attributes of the child items
+                        foreach (Element child in rootGroup.Children.FindAll(delegate(Element e) { return !(e is ItemAttribute); }))
                         {
-                            childGroups.AddRange(group.Children.FindAll(delegate(Element e) { return (e is ItemAttribute); }));
+                            elementsToRead.AddRange(child.Children.FindAll(delegate(Element e) { return (e is ItemAttribute); }));
                         }
                         // Send one message to get variable values.
-                        GetValuesFromVarTable(childGroups);
+                        GetValuesFromVarTable(elementsToRead);
                     }
 
                     // add groups to the end of the root group children.
@@ -933,7 +933,7 @@ namespace DCTDomain
                     return null;
 
                 string colUnit = string.Empty;
-                string rowUnit = string.Empty;
+                string tableUnit = string.Empty;
                 string moduleUnit = string.Empty;
                 string valueUnit = string.Empty;
 
@@ -980,7 +980,7 @@ namespace DCTDomain
                         }
 
                         // jump here from if..
-                        ItemAttribute typeAttr = new ItemAttribute(m_drive, moduleID, tableID, rowID, dataRowColumn.ColumnName.ToString());
+                        ItemAttribute columnAttr = new ItemAttribute(m_drive, moduleID, tableID, rowID, dataRowColumn.ColumnName.ToString());
 
                         // Let's add some VLUT/ConvPair to db if we have found UnitX attribute in table...
                         if (dataRowColumn.ColumnName.ToString() == "UnitText" || dataRowColumn.ColumnName.ToString() == "UnitTextIndex")
@@ -995,14 +995,14 @@ namespace DCTDomain
                                 }
                             }
                             AttributeValue textAttr = new AttributeValue(m_drive, moduleID, tableID, rowID, "Text", item[dataRowColumn].ToString());
-                            typeAttr.AddElement(textAttr);
+                            columnAttr.AddElement(textAttr);
                         }
                         else
                         {
-                            typeAttr.Value = item[dataRowColumn].ToString();
+                            columnAttr.Value = item[dataRowColumn].ToString();
                         }
 
-                        newItem.AddElement(typeAttr);
+                        newItem.AddElement(columnAttr);
                     }
                     rootGroup.AddElement(newItem);
                     return newItem;
@@ -1027,26 +1027,26 @@ namespace DCTDomain
                         }
                         else if (dataRowColumn.ColumnName.ToString().Contains("_TABLE"))// if the column has _TABLE columns, set as table
                         {
-                            rowUnit = item[dataRowColumn].ToString(); //setting rowUnit to row value from _TABLE column
+                            tableUnit = item[dataRowColumn].ToString(); //setting tableUnit to table value from _TABLE column
 
                             // if it's LUT table, we must forcibly create an attribute that links to the LUT table.
                             if (dataRowColumn.ColumnName.ToString().Contains("ConvPairTable")
                                 || dataRowColumn.ColumnName.ToString().Contains("UnitConvPair")
                                 || dataRowColumn.ColumnName.ToString().Contains("ActStateConvPair"))
                             {
-                                if (rowUnit.ToString() != "0")
+                                if (tableUnit != "0")
                                 {
-                                    if (moduleUnit.ToString() == "0")
+                                    if (moduleUnit == "0")
                                         moduleUnit = moduleID.ToString();
 
-                                    ItemAttribute convPairAttr = new ItemAttribute(m_drive, Convert.ToInt32(moduleUnit), Convert.ToInt32(rowUnit), 0, dataRowColumn.ColumnName.ToString().Substring(0, dataRowColumn.ColumnName.ToString().Length - 6));
+                                    ItemAttribute convPairAttr = new ItemAttribute(m_drive, Convert.ToInt32(moduleUnit), Convert.ToInt32(tableUnit), 0, dataRowColumn.ColumnName.ToString().Substring(0, dataRowColumn.ColumnName.ToString().Length - 6));
                                     // The value stays 0 until live communication updates it.
                                     convPairAttr.Value = 0; //force LUT to zero, get's updated when communication start
                                     newItem.AddElement(convPairAttr);
-                                    UploadConvPairTableFromDrive(Convert.ToInt32(moduleUnit), Convert.ToInt32(rowUnit), UseStoredInfo, sessionID);
+                                    UploadConvPairTableFromDrive(Convert.ToInt32(moduleUnit), Convert.ToInt32(tableUnit), UseStoredInfo, sessionID);
                                 }
 
-                                valueUnit = rowUnit = moduleUnit = "";
+                                valueUnit = tableUnit = moduleUnit = "";
                             }
                             continue;
                         }
@@ -1058,39 +1058,39 @@ namespace DCTDomain
                         // A value column not preceded by its own qualifier columns is treated as a
                         // literal.
                         if (!colUnit.Contains(dataRowColumn.ColumnName))
-                            rowUnit = moduleUnit = string.Empty;
+                            tableUnit = moduleUnit = string.Empty;
 
                         if (dataRowColumn.ColumnName.ToString() != "0")
                         {
-                            if (moduleUnit.ToString() == "0")
+                            if (moduleUnit == "0")
                             {
                                 moduleUnit = moduleID.ToString();
                             }
 
                             // skip the element if module, row, or table is 0
-                            if (moduleUnit != string.Empty && rowUnit != string.Empty)
+                            if (moduleUnit != string.Empty && tableUnit != string.Empty)
                             {
                                 // module is -1 or 65535, row & table are converted into 32 bit type.
                                 if (moduleUnit == "-1" || moduleUnit == "65535")
                                 {
-                                    ItemAttribute typeAttr = new ItemAttribute(m_drive, moduleID, tableID, rowID, dataRowColumn.ColumnName.ToString());
+                                    ItemAttribute columnAttr = new ItemAttribute(m_drive, moduleID, tableID, rowID, dataRowColumn.ColumnName.ToString());
 
                                     try
                                     {
-                                        int rowTNew = Convert.ToInt32(rowUnit);
-                                        int rowVNew = Convert.ToInt32(valueUnit);
+                                        int rowT = Convert.ToInt32(tableUnit);
+                                        int rowV = Convert.ToInt32(valueUnit);
 
 
                                         // Builds the same 32-bit form as the menu table. With
-                                        // rowUnit 3 and valueUnit 10 the result is 196608 + 10 =
+                                        // tableUnit 3 and valueUnit 10 the result is 196608 + 10 =
                                         // 196618. Only the low 16 bits of the value survive the
                                         // mask.
-                                        Int32 merged = rowTNew << 16;
-                                        merged += rowVNew & 0xffff;
+                                        Int32 merged = rowT << 16;
+                                        merged += rowV & 0xffff;
 
                                         valueUnit = Convert.ToString(merged);
 
-                                        typeAttr.Value = valueUnit.ToString();
+                                        columnAttr.Value = valueUnit;
                                     }
                                     catch (Exception exc)
                                     {
@@ -1099,13 +1099,13 @@ namespace DCTDomain
                                         RendaNia.EventReporting.DCTEvent.EventType.MINOR_FAULT));
                                         // The attribute is still added with "Error" so the item
                                         // keeps its column.
-                                        typeAttr.Value = "Error";
+                                        columnAttr.Value = "Error";
                                     }
 
-                                    if (typeAttr.Name == "Format")
+                                    if (columnAttr.Name == "Format")
                                     {
                                         byte specialFormatNumber;
-                                        if (byte.TryParse(typeAttr.Value.ToString(), out specialFormatNumber))
+                                        if (byte.TryParse(columnAttr.Value.ToString(), out specialFormatNumber))
                                         {
                                             // Only format numbers 0 to 9 have special format
                                             // handlers to load.
@@ -1116,22 +1116,22 @@ namespace DCTDomain
                                         }
                                     }
 
-                                    newItem.AddElement(typeAttr);
+                                    newItem.AddElement(columnAttr);
 
                                 }
-                                else if (rowUnit != "0" && valueUnit != "")
+                                else if (tableUnit != "0" && valueUnit != "")
                                 {
-                                    UploadAttributeFromDrive(newItem, Convert.ToInt32(moduleUnit), Convert.ToInt32(rowUnit), Convert.ToInt32(valueUnit), dataRowColumn.ColumnName.ToString(), UseStoredInfo, sessionID);
+                                    UploadAttributeFromDrive(newItem, Convert.ToInt32(moduleUnit), Convert.ToInt32(tableUnit), Convert.ToInt32(valueUnit), dataRowColumn.ColumnName.ToString(), UseStoredInfo, sessionID);
                                 }
                             }
                             else
                             {
-                                ItemAttribute typeAttr = new ItemAttribute(m_drive, moduleID, tableID, rowID, dataRowColumn.ColumnName.ToString());
-                                typeAttr.Value = valueUnit.ToString();
-                                if (typeAttr.Name == "Format")
+                                ItemAttribute columnAttr = new ItemAttribute(m_drive, moduleID, tableID, rowID, dataRowColumn.ColumnName.ToString());
+                                columnAttr.Value = valueUnit;
+                                if (columnAttr.Name == "Format")
                                 {
                                     byte specialFormatNumber;
-                                    if (byte.TryParse(typeAttr.Value.ToString(), out specialFormatNumber))
+                                    if (byte.TryParse(columnAttr.Value.ToString(), out specialFormatNumber))
                                     {
                                         if (specialFormatNumber < 10)
                                         {
@@ -1139,10 +1139,10 @@ namespace DCTDomain
                                         }
                                     }
                                 }
-                                newItem.AddElement(typeAttr);
+                                newItem.AddElement(columnAttr);
                             }
 
-                            valueUnit = rowUnit = moduleUnit = string.Empty;
+                            valueUnit = tableUnit = moduleUnit = string.Empty;
                         }
                     }
                     rootGroup.AddElement(newItem);
@@ -2019,8 +2019,7 @@ namespace DCTDomain
         {
             if (m_typeConverter.IsSpecialType(IECtype))
             {
-                SpecialDataTypeFormatInfo info = LoadSpecialDataTypeInfo(IECtype);
-                int size = info.Size;
+                int size = LoadSpecialDataTypeInfo(IECtype).Size;
 
                 if (m_extMsgIntf.GetParameterValue(this.m_userID, moduleID, tableID, rowID, size, ref value))
                 {
@@ -2166,7 +2165,6 @@ namespace DCTDomain
         public bool SetItemValueToDrive(Item item, bool downloadByID, ref byte status)
         {
             object value = 0;
-            int IECType = 0;
             int IECSize = 0;
             int ID = item.ItemID;
             int orgIECtype = 0;
@@ -2352,7 +2350,7 @@ namespace DCTDomain
                         // raw-bytes handling.
                         if (((ItemAttribute)elem).Name == "Var")
                         {
-                            foreach (Element child in ((ItemAttribute)elem).Children)
+                            foreach (Element child in elem.Children)
                             {
                                 if (((AttributeValue)child).Name.Equals("Type"))
                                 {
@@ -2399,7 +2397,6 @@ namespace DCTDomain
 
         public bool GetElementValueFromDrive(Element element, ref object value)
         {
-            Endianness endianness = new Endianness();
             // search the item's attributes for the var value
 
             int typeN = 0;
@@ -2603,24 +2600,24 @@ namespace DCTDomain
             {
                 case SignalCategoryType.ID:
                     {
-                        tableN = 0;
-                        if (int.TryParse(signal.Signal, out tableN))
+                        int id;
+                        if (int.TryParse(signal.Signal, out id))
                         {
-                            mtrList.Add(new clsID(tableN));
+                            mtrList.Add(new clsID(id));
                         }
                     }
                     break;
                 case SignalCategoryType.MTR:
                     {
-                        string[] mtrString;
+                        string[] mtrParts;
                         rowN = 0;
                         // MTR signals are written "module:table:row", for example "4:80:12".
                         // Anything else leaves the list empty and yields 0.
-                        mtrString = signal.Signal.Split(':');
-                        if (mtrString.Length == 3
-                            && int.TryParse(mtrString[0], out moduleN)
-                            && int.TryParse(mtrString[1], out tableN)
-                            && int.TryParse(mtrString[2], out rowN))
+                        mtrParts = signal.Signal.Split(':');
+                        if (mtrParts.Length == 3
+                            && int.TryParse(mtrParts[0], out moduleN)
+                            && int.TryParse(mtrParts[1], out tableN)
+                            && int.TryParse(mtrParts[2], out rowN))
                         {
                             mtrList.Add(new clsMtr(moduleN, tableN, rowN));
                         }
@@ -2650,11 +2647,8 @@ namespace DCTDomain
 
         public bool ValidateDataLoggerSettingSignals(DLSettings settings, out List<DLSignal> invalidSignals)
         {
-            bool validating = true;
+            bool allValid = true;
             invalidSignals = new List<DLSignal>();
-            List<IECDataTypes> types = new List<IECDataTypes>();
-            List<byte[]> values = new List<byte[]>();
-            List<clsMtr> mtrList = new List<clsMtr>();
             foreach (DLSignal signal in settings.Signals)
             {
                 // RAM signals are not checked against the device.
@@ -2663,7 +2657,7 @@ namespace DCTDomain
 
                 if (GetSignalType(signal) == 0)
                 {
-                    validating = false;
+                    allValid = false;
                     invalidSignals.Add(signal);
                 }
             }
@@ -2673,12 +2667,12 @@ namespace DCTDomain
                 {
                     if (GetSignalType(settings.TriggerVariable) == 0)
                     {
-                        validating = false;
+                        allValid = false;
                         invalidSignals.Add(settings.TriggerVariable);
                     }
                 }
             }
-            return validating;
+            return allValid;
         }
         #endregion DataLogger
 
@@ -2719,7 +2713,7 @@ namespace DCTDomain
         /// <summary>
         /// EMI errors are reported only in debug mode, with their severity mapped onto event types.
         /// </summary>
-        private void EMIErrorHandler(object o, string message, ExternalMessageInterface.EMIErrorType type)
+        private void EMIErrorHandler(object sender, string message, ExternalMessageInterface.EMIErrorType type)
         {
             if (Debug)
             {
@@ -2952,9 +2946,9 @@ namespace DCTDomain
             {
                 message += " [" + e.MessageFrame.Length + "]: ";
                 // The frame is logged as hexadecimal bytes after its length.
-                foreach (byte character in e.MessageFrame)
+                foreach (byte frameByte in e.MessageFrame)
                 {
-                    message += " " + character.ToString("X2");
+                    message += " " + frameByte.ToString("X2");
                 }
             }
 
