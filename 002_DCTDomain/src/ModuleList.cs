@@ -12,7 +12,7 @@ public class ModuleList
 
     public ModuleList(byte[] data)
     {
-        int o = 0;
+        int offset = 0;
 
         if (data.Length % m_moduleListEntrySize != 0)
         {
@@ -20,16 +20,16 @@ public class ModuleList
         }
 
         byte[] singleEntryHolder = new byte[m_moduleListEntrySize];
-        while (o < data.Length)
+        while (offset < data.Length)
         {
             // The single buffer is reused for every entry, so ModuleListEntry must copy out its
             // fields before the next entry overwrites it.
-            Array.Copy(data, o, singleEntryHolder, 0, singleEntryHolder.Length);
+            Array.Copy(data, offset, singleEntryHolder, 0, singleEntryHolder.Length);
 
             ModuleListEntry entry = new ModuleListEntry(singleEntryHolder);
             m_moduleListEntries.Add(entry);
             Console.WriteLine("ENTRY " + (m_moduleListEntries.IndexOf(entry) + 1) + ", table count " + entry.TableCount + ", address " + entry.Address.ToString("X2"));
-            o += m_moduleListEntrySize;
+            offset += m_moduleListEntrySize;
         }
     }
 

@@ -13,7 +13,7 @@ internal class TableList
     public TableList(byte[] data, byte entrySize, uint baseAddress) 
     {
         BaseAddress = baseAddress;
-        int o = 0;
+        int offset = 0;
         m_tableListEntrySize = entrySize;        
 
         if (data.Length % m_tableListEntrySize != 0)
@@ -22,14 +22,14 @@ internal class TableList
         }
 
         byte[] singleEntryHolder = new byte[m_tableListEntrySize];
-        while (o < data.Length)
+        while (offset < data.Length)
         {
-            Array.Copy(data, o, singleEntryHolder, 0, singleEntryHolder.Length);
+            Array.Copy(data, offset, singleEntryHolder, 0, singleEntryHolder.Length);
 
             TableListEntry entry = new TableListEntry(singleEntryHolder);
             Console.WriteLine("ENTRY " + entry.ID + ", row count " + entry.RowCount + ", address " + entry.Address.ToString("X2"));
             m_tableListEntries.Add(entry);
-            o += m_tableListEntrySize;
+            offset += m_tableListEntrySize;
         }
     }
 

@@ -1384,7 +1384,7 @@ namespace DCTDomain
                         m_speedRef = (double)speedref / 10000;
 
                         List<string> results = new List<string>();
-                        List<clsMtr> values = new List<clsMtr>();
+                        List<clsMtr> mtrs = new List<clsMtr>();
                         // On a fault, the two fault texts are read together with the datalogger
                         // status in a single request. The result order follows the list order:
                         // code text, then ID text, then datalogger status.
@@ -1392,10 +1392,10 @@ namespace DCTDomain
                         {
                             #region
                             // get fault if any
-                            values.Add(new clsMtr(31, 79, 9));
-                            values.Add(new clsMtr(31, 79, 8));
-                            values.Add(new clsMtr(10, 79, 1));
-                            if (m_driveCommunication.ReadMultipleValuesFromDrive(values, ref results))
+                            mtrs.Add(new clsMtr(31, 79, 9));
+                            mtrs.Add(new clsMtr(31, 79, 8));
+                            mtrs.Add(new clsMtr(10, 79, 1));
+                            if (m_driveCommunication.ReadMultipleValuesFromDrive(mtrs, ref results))
                             {
                                 m_MotorFaultCodeText = results[0];
                                 m_MotorFaultIDText = results[1];
@@ -1415,8 +1415,8 @@ namespace DCTDomain
                         else// altered after table ID's has been changed
                         {
                             #region
-                            values.Add(new clsMtr(10, 79, 1));
-                            if (m_driveCommunication.ReadMultipleValuesFromDrive(values, ref results))
+                            mtrs.Add(new clsMtr(10, 79, 1));
+                            if (m_driveCommunication.ReadMultipleValuesFromDrive(mtrs, ref results))
                             {
                                 ushort tempDataLoggerStatus = 0;
                                 if (ushort.TryParse(results[0], out tempDataLoggerStatus))
@@ -1847,15 +1847,15 @@ namespace DCTDomain
             get
             {
                 // For now, the count is 20
-                string s = GetDriveTabHeader();
+                string header = GetDriveTabHeader();
                 // Names of up to 23 characters are shown whole. Longer names are cut to 20
                 // characters plus "...", so the header is at most 23 characters long. Example: a
                 // 30-character name becomes 20 characters followed by "...".
-                if (s.Length > 23)
+                if (header.Length > 23)
                 {
-                    s = s.Substring(0, 20) + "...";
+                    header = header.Substring(0, 20) + "...";
                 }
-                return s;
+                return header;
             }
         }
 

@@ -233,11 +233,11 @@ namespace DCTDomain
 		/// </summary>
 		public void GetTreeIndexString(ref string index)
 		{
-			int i = GetTreeIndexInParent();
+			int indexInParent = GetTreeIndexInParent();
 			
-			if (i != 0) {
+			if (indexInParent != 0) {
 				
-				index = index.Insert(0, "." + i.ToString());
+				index = index.Insert(0, "." + indexInParent.ToString());
 				
 				Parent.GetTreeIndexString(ref index);
 				

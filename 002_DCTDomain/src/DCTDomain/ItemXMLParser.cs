@@ -526,12 +526,12 @@ namespace DCTDomain
                             // Two hex characters make one byte, so "0AFF" gives 2 bytes. With an
                             // odd length the last character is dropped by the integer division.
                             // Any non-hex pair makes Byte.Parse throw.
-                            byte[] splitStringArray = new byte[valueString.Length / 2];
-                            for (int i = 0; i < splitStringArray.Length; i++)
+                            byte[] decodedBytes = new byte[valueString.Length / 2];
+                            for (int i = 0; i < decodedBytes.Length; i++)
                             {
-                                splitStringArray[i] = Byte.Parse(valueString.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
+                                decodedBytes[i] = Byte.Parse(valueString.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber);
                             }
-                            value = splitStringArray;
+                            value = decodedBytes;
                         }
                         else
                         {

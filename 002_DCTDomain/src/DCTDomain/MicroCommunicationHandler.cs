@@ -532,16 +532,16 @@ namespace DCTDomain
                         // entry count in the constructor path below.
                         if (ReadMicroFlash(FlashHeader.TableListHeaderAddress, FlashHeader.TableListHeaderSize, ref data) == true)
                         {
-                            byte table5RowLength = 5;
+                            byte entrySize = 5;
 
                             //FOR 5 AND 6
                             if (FlashHeader.Version == 5)
                             {
-                                table5RowLength = 6;
+                                entrySize = 6;
                             }
                             //FOR 5 AND 6
 
-                            m_tableList = new TableList(data, table5RowLength,FlashHeader.TableListHeaderAddress);
+                            m_tableList = new TableList(data, entrySize,FlashHeader.TableListHeaderAddress);
                         }
                         else
                         {

@@ -203,7 +203,7 @@ namespace DCTDomain
                 }
                 if (m_newColInfoLoad)
                 {
-                    return GetColumnInfo2(moduleID, tableID);
+                    return GetColumnInfoInBlocks(moduleID, tableID);
                 }
                 else
                 {
@@ -283,7 +283,7 @@ namespace DCTDomain
         /// big-endian count of columns in the block, then the 2-byte total column count. After that
         /// come entries, each a zero-terminated name followed by a 2-byte type and a 2-byte size.
         /// </summary>
-        private DataTable GetColumnInfo2(int moduleID, int tableID)
+        private DataTable GetColumnInfoInBlocks(int moduleID, int tableID)
         {
             if (!MTColTable.ContainsKey((moduleID << 16) + tableID))
             {
