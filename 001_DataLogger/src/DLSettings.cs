@@ -420,29 +420,29 @@ namespace DataLogger
             // works, so callers can show or undo the change.
             firstBefore = firstAfter = GetTriggerFirstCompare();
             secondBefore = secondAfter = GetTriggerSecondCompare();
-            double c = 0;
+            double compare = 0;
             try
             {
                 if (firstBefore != string.Empty)
                 {
-                    if (double.TryParse(firstBefore, out c))
+                    if (double.TryParse(firstBefore, out compare))
                     {
                         // Constants are stored as fixed point scaled by 10000 and rounded: 1.23456
                         // becomes "12346".
-                        c *= 10000;
+                        compare *= 10000;
 
-                        firstAfter = c.ToString("F0");
+                        firstAfter = compare.ToString("F0");
                         SetTriggerFirstCompare(firstAfter);
                     }
                 }
                 // A compare that does not parse is left unchanged, with no error reported.
                 if (secondBefore != string.Empty)
                 {
-                    if (double.TryParse(secondBefore, out c))
+                    if (double.TryParse(secondBefore, out compare))
                     {
-                        c *= 10000;
+                        compare *= 10000;
 
-                        secondAfter = c.ToString("F0");
+                        secondAfter = compare.ToString("F0");
                         SetTriggerSecondCompare(secondAfter);
                     }
                 }
@@ -463,23 +463,23 @@ namespace DataLogger
         {
             firstBefore = firstAfter = GetTriggerFirstCompare();
             secondBefore = secondAfter = GetTriggerSecondCompare();
-            double c = 0;
+            double compare = 0;
             try
             {
                 if (firstBefore != string.Empty)
                 {
-                    if (double.TryParse(firstBefore, out c))
+                    if (double.TryParse(firstBefore, out compare))
                     {
                         // Rounds to a whole number with no scaling: "3.7" becomes "4".
-                        firstAfter = c.ToString("F0");
+                        firstAfter = compare.ToString("F0");
                         SetTriggerFirstCompare(firstAfter);
                     }
                 }
                 if (secondBefore != string.Empty)
                 {
-                    if (double.TryParse(secondBefore, out c))
+                    if (double.TryParse(secondBefore, out compare))
                     {
-                        secondAfter = c.ToString("F0");
+                        secondAfter = compare.ToString("F0");
                         SetTriggerSecondCompare(secondAfter);
                     }
                 }
