@@ -25,9 +25,9 @@ namespace RendaNia.SessionLogger
         {
             // Writes into the session folder, which is the zip path without ".zip"; for example
             // ".../Sessions/Session X.zip" becomes ".../Sessions/Session X/UserSessionInfo.xml".
-            String filepath = Path.Combine(Path.Combine(Path.GetDirectoryName(Filepath), Path.GetFileNameWithoutExtension(Filepath)), UserSessionInfoFileName);
+            String infoFilepath = Path.Combine(Path.Combine(Path.GetDirectoryName(Filepath), Path.GetFileNameWithoutExtension(Filepath)), UserSessionInfoFileName);
             XmlSerializer ser = new XmlSerializer(typeof(UserSessionInfo));
-            TextWriter tw = new StreamWriter(filepath);
+            TextWriter tw = new StreamWriter(infoFilepath);
             ser.Serialize(tw, this);
             tw.Close();
         }

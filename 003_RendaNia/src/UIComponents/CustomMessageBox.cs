@@ -91,12 +91,12 @@ namespace RendaNia.UIComponents
                 DockPanel.SetDock(iconImage, Dock.Left);
                 content.Children.Add(iconImage);
             }
-            TextBlock text = new TextBlock();
-            text.Text = message;
-            text.TextWrapping = TextWrapping.Wrap;
-            text.MaxWidth = 400;
-            text.VerticalAlignment = VerticalAlignment.Center;
-            content.Children.Add(text);
+            TextBlock messageBlock = new TextBlock();
+            messageBlock.Text = message;
+            messageBlock.TextWrapping = TextWrapping.Wrap;
+            messageBlock.MaxWidth = 400;
+            messageBlock.VerticalAlignment = VerticalAlignment.Center;
+            content.Children.Add(messageBlock);
             box.Content = content;
 
             box.ShowDialog();
