@@ -223,15 +223,15 @@ namespace Monitor {
         if (rightOffset < 1) rightOffset = 10+stringSize.Width/2;
         if (leftOffset < 1) leftOffset = 10 + stringSize.Width / 2;
 
-        double abs = Math.Abs(Max - Min);
-        // The return value is ignored, so the step stays abs/textFits and is not rounded.
-        RoundOff(abs / textFits);
+        double span = Math.Abs(Max - Min);
+        // The return value is ignored, so the step stays span/textFits and is not rounded.
+        RoundOff(span / textFits);
         double step = (s.Width / textFits);
 
         // Draws one extra label before and after the visible range; the clip hides any that fall
         // off the edge.
         for (int i = -1; i < textFits + 1; i++) {
-          double value = (abs * ((float)i / (float)textFits)) + Min;
+          double value = (span * ((float)i / (float)textFits)) + Min;
           double pos = leftOffset + (step * (i));
           DateTime t = DateTimeAt(value);
           value = value + OffsetAt(value);

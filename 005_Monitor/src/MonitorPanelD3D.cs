@@ -67,8 +67,7 @@ namespace Monitor {
 
       // A zero result means Direct3D setup failed; the panel then stays blank and no timers or
       // render hook are attached.
-      IntPtr res = dxRenderer.Initialize(chartID);
-      if (res == IntPtr.Zero) {
+      if (dxRenderer.Initialize(chartID) == IntPtr.Zero) {
         MessageBox.Show(Application.Current.MainWindow,
           "Failed to initialize monitoring control." + Environment.NewLine +
           "Monitoring requires Direct3D acceleration."
